@@ -114,7 +114,7 @@ namespace Wonderland.Subsystems.Companion
             }
 
             bool build = craft.Purpose == AliceLink.CraftPurpose.Build;
-            var gate = build ? AliceLink.Feature.ItemFlow : AliceLink.Feature.Crafting;
+            var gate = build ? AliceLink.Feature.BuildFromChests : AliceLink.Feature.CraftFromChests;
             if ((features & gate) == 0)
             {
                 return AliceLink.Status.Disabled;

@@ -1,0 +1,23 @@
+using HarmonyLib;
+
+namespace Wonderland.Subsystems.Security
+{
+    // TODO(issue 8)
+    public static class ModEnforcementPatches
+    {
+        [HarmonyPatch(typeof(ZNet), "RPC_PeerInfo")]
+        public static class Patch_ZNet_RPC_PeerInfo { }
+        [HarmonyPatch(typeof(ZRpc), "HandlePackage")]
+        public static class Patch_ZRpc_HandlePackage { }
+        [HarmonyPatch(typeof(ZRoutedRpc), "HandleRoutedRPC")]
+        public static class Patch_ZRoutedRpc_HandleRoutedRPC { }
+        [HarmonyPatch(typeof(ZNet), "RPC_ServerSyncedPlayerData")]
+        public static class Patch_ZNet_RPC_ServerSyncedPlayerData { }
+        [HarmonyPatch(typeof(ZNet), "Disconnect")]
+        public static class Patch_ZNet_Disconnect { }
+        [HarmonyPatch(typeof(ZDOMan), "CreateNewZDO")]
+        public static class Patch_ZDOMan_CreateNewZDO { }
+        [HarmonyPatch(typeof(ZDO), "Deserialize")]
+        public static class Patch_ZDO_Deserialize { }
+    }
+}
