@@ -5,6 +5,8 @@ namespace Wonderland.Subsystems.Security
     {
         public static void Initialize() { }
         public static void OnWorldReady() { }
-        public static bool IsAdmin(ZNetPeer peer) => false;
+        /// <summary>True for a peer on the server's admin list.</summary>
+        public static bool IsAdmin(ZNetPeer peer) =>
+            peer != null && ZNet.instance != null && ZNet.instance.IsAdmin(peer.m_socket?.GetHostName());
     }
 }
