@@ -37,6 +37,9 @@ namespace Wonderland.Core
         public static ConfigEntry<bool> VacuumEnabled;
         public static ConfigEntry<float> VacuumRadius;
         public static ConfigEntry<bool> ProductionSupplyEnabled;
+        public static ConfigEntry<bool> SortEnabled;
+        public static ConfigEntry<bool> AutoHarvestEnabled;
+        public static ConfigEntry<bool> WaterBuoyancyEnabled;
 
         // 31 - Container Rows
         public static ConfigEntry<bool> ContainerRowsEnabled;
@@ -90,6 +93,9 @@ namespace Wonderland.Core
             VacuumEnabled = cfg.Bind(flow, "VacuumEnabled", false, "Chests pick up matching ground items nearby.");
             VacuumRadius = cfg.Bind(flow, "VacuumRadius", 10f, "Default vacuum radius of a chest, in metres.");
             ProductionSupplyEnabled = cfg.Bind(flow, "ProductionSupplyEnabled", false, "Feed kilns, smelters and fires from nearby chests.");
+            SortEnabled = cfg.Bind(flow, "SortEnabled", false, "A player's point emote sorts the chests within 5 m of them.");
+            AutoHarvestEnabled = cfg.Bind(flow, "AutoHarvestEnabled", false, "Ready pickables pick themselves into a player-built chest within 8 m.");
+            WaterBuoyancyEnabled = cfg.Bind(flow, "WaterBuoyancyEnabled", false, "Ground stacks sunk below the water level float back up to the surface.");
 
             const string rows = "31 - Container Rows";
             ContainerRowsEnabled = cfg.Bind(rows, "ContainerRowsEnabled", false, "Give player-built chests more rows.");

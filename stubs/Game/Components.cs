@@ -60,7 +60,7 @@ public class Character : MonoBehaviour
     public bool m_boss;
 }
 
-public class Pickable : MonoBehaviour
+public partial class Pickable : MonoBehaviour
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;

@@ -18,4 +18,7 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
+    public static readonly int s_emote = "emote".GetStableHashCode();
+    public static readonly int s_emoteID = "emoteID".GetStableHashCode();
 }

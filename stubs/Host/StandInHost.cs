@@ -99,6 +99,7 @@ namespace StandIn
             Time.Advance(dt);
             Call("Update", rethrow: false);
             ZNet.instance?.Update(dt);
+            ZNetScene.instance?.Update(dt);
         }
 
         public void Run(float seconds, float dt = 0.05f)

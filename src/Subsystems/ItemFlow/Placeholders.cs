@@ -50,17 +50,4 @@ namespace Wonderland.Subsystems.ItemFlow
         public static void OnUpdate(float dt) { }
         public static void Shutdown() { }
     }
-
-    // TODO(issue 10)
-    public static class SortEngine { public static void Initialize() { } public static void OnUpdate(float dt) { } }
-    public static class EmoteSignals { public static void OnUpdate(float dt) { } }
-    [HarmonyPatch(typeof(ZNet), "UpdatePlayerList")]
-    public static class HarvestTriggerPatch { }
-    public static class WaterBuoyancyEngine
-    {
-        public static void Initialize(Harmony harmony) { }
-        public static void OnWorldReady() { }
-        public static void OnUpdate(float dt) { }
-        public static bool HasPickupGrace(ZDOID stack) => false;
-    }
 }
