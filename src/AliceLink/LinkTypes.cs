@@ -22,7 +22,8 @@ namespace AliceLink
         ContainerSpecs = 6, ReportMinSeconds = 7, VacuumFlags = 8, VacuumRadius = 9, PrefsFilterMax = 10,
     }
 
-    public enum StationKind : byte { Other, Kiln, Smelter, Fire }
+    /// <summary>Kiln: a station fed input only; Other: one that burns fuel (smelters, fires).</summary>
+    public enum StationKind : byte { Other, Kiln }
 
     [Flags]
     public enum StationFlags : byte

@@ -17,5 +17,7 @@ public static class ZDOVars
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
+    // A station's queued input count; the queued items themselves are "item0", "item1", ... (prefab names).
+    public static readonly int s_queued = "queued".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
 }
