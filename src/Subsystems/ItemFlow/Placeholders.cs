@@ -24,6 +24,7 @@ namespace Wonderland.Subsystems.ItemFlow
     // TODO(issue 6)
     public static class ClaimEcho { public static void OnClientDestroyBatch(long sender, ZPackage pkg) { } }
 
+<<<<<<< HEAD
     // TODO(issue 4)
     public static class ProductionSupplyEngine
     {
@@ -49,5 +50,18 @@ namespace Wonderland.Subsystems.ItemFlow
         public static void Initialize() { }
         public static void OnUpdate(float dt) { }
         public static void Shutdown() { }
+=======
+    // TODO(issue 10)
+    public static class SortEngine { public static void Initialize() { } public static void OnUpdate(float dt) { } }
+    public static class EmoteSignals { public static void OnUpdate(float dt) { } }
+    [HarmonyPatch(typeof(ZNet), "UpdatePlayerList")]
+    public static class HarvestTriggerPatch { }
+    public static class WaterBuoyancyEngine
+    {
+        public static void Initialize(Harmony harmony) { }
+        public static void OnWorldReady() { }
+        public static void OnUpdate(float dt) { }
+        public static bool HasPickupGrace(ZDOID stack) => false;
+>>>>>>> issue4
     }
 }
