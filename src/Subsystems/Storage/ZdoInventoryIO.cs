@@ -38,13 +38,13 @@ namespace Wonderland.Subsystems.Storage
             zdo.Set(ZDOVars.s_items, Convert.ToBase64String(pkg.GetArray()));
         }
 
-        /// <summary>A chest a client owns right now (a player has it open), or one being handed over.</summary>
+        /// <summary>A chest a connected client owns right now (a player has it open), or one being handed over.</summary>
         public static bool IsBusy(ZDO zdo)
         {
             if (zdo == null) return true;
             if (Handovers.ContainsKey(zdo.m_uid)) return true;
             long owner = zdo.GetOwner();
-            return owner != 0L && owner != ZDOMan.GetSessionID();
+            return owner != 0L && owner != ZDOMan.GetSessionID() && ZNet.instance?.GetPeer(owner) != null;
         }
 
         public static void BeginHandover(ZDOID chest, long peerUid) =>
