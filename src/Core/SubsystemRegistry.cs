@@ -14,13 +14,14 @@ namespace Wonderland.Core
     {
         public static readonly List<IWonderlandSubsystem> All = new List<IWonderlandSubsystem>();
 
-        /// <summary>Security comes before Companion: it tells the link whether the gate patched.</summary>
+        /// <summary>Security comes before Companion: it tells the link whether the gate patched. ItemFlow comes
+        /// before Companion too: its world-ready discovers the containers the escrow's recovery looks up.</summary>
         public static void CreateAll()
         {
             All.Clear();
             All.Add(new SecuritySubsystem());
-            All.Add(new CompanionSubsystem());
             All.Add(new ItemFlowSubsystem());
+            All.Add(new CompanionSubsystem());
             All.Add(new AlteTecSubsystem());
             All.Add(new DiscordNotifySubsystem());
         }

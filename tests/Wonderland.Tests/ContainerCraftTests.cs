@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -158,6 +157,11 @@ namespace Wonderland.Tests
             w.Host.Run(3f);
             Assert.Equal(50, Held(chest));
             Assert.Single(w.Host.Log, l => l.Contains("[Audit] CraftEscrow: Alice"));
+
+            // A clean shutdown hands open reservations back before the world is saved.
+            Assert.Equal(Status.Ok, Reserve(a, Wood, 4, out _));
+            w.Restart();
+            Assert.Equal(50, Held(w.Host.Zdos.GetAllZDOs().Single(z => z.GetPrefab() == chest.GetPrefab())));
         }
 
         [Fact]
@@ -207,15 +211,16 @@ namespace Wonderland.Tests
             Assert.Equal(9, Held(bobs));
         }
 
-        /// <summary>A killed server process takes the escrow's memory with it; the test process keeps the
-        /// mod's statics, so they are emptied as the crash would have.</summary>
+        /// <summary>A killed server process takes the mod's memory with it; the test process keeps the mod's
+        /// statics, so the escrow's tickets and the container registry are emptied as the crash would have.</summary>
         private static void LoseProcessMemory()
         {
-            Type escrow = typeof(WonderlandPlugin).Assembly.GetType("Wonderland.Subsystems.Companion.CraftEscrow");
-            object Field(string name) => escrow.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            ((IDictionary)Field("_open")).Clear();
-            ((IDictionary)Field("_expiries")).Clear();
-            escrow.GetField("_lastSaveStartTicks", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0L);
+            foreach (string name in new[] { "Wonderland.Subsystems.Companion.CraftEscrow", "Wonderland.Core.Data.ContainerRegistry" })
+                foreach (FieldInfo f in typeof(WonderlandPlugin).Assembly.GetType(name).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                {
+                    if (f.Name == "_lastSaveStartTicks") f.SetValue(null, 0L);
+                    else f.FieldType.GetMethod("Clear", Type.EmptyTypes)?.Invoke(f.GetValue(null), null);
+                }
         }
 
         [Fact]
