@@ -18,4 +18,14 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
+    // A character's vitals and the items it has equipped (prefab names).
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
+    public static readonly int s_stamina = "stamina".GetStableHashCode();
+    public static readonly int s_maxStamina = "max_stamina".GetStableHashCode();
+    public static readonly int s_rightItem = "RightItem".GetStableHashCode();
+    public static readonly int s_leftItem = "LeftItem".GetStableHashCode();
+    public static readonly int s_chestItem = "ChestItem".GetStableHashCode();
+    public static readonly int s_legItem = "LegItem".GetStableHashCode();
+    public static readonly int s_helmetItem = "HelmetItem".GetStableHashCode();
 }
