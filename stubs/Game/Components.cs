@@ -58,6 +58,8 @@ public class Character : MonoBehaviour
 {
     public string m_name = "";
     public bool m_boss;
+    // The world-wide key set when this character is defeated (bosses), empty for none.
+    public string m_defeatSetGlobalKey = "";
 }
 
 public class Pickable : MonoBehaviour

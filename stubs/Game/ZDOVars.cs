@@ -18,4 +18,5 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_user = "user".GetStableHashCode();
 }

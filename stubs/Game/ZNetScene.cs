@@ -34,7 +34,7 @@ public partial class ZNetScene
 public partial class ZoneSystem
 {
     public static ZoneSystem instance;
-    public ZoneSystem() { instance = this; }
+    public ZoneSystem() { instance = this; ZRoutedRpc.instance?.Register("SetGlobalKey", (sender, p) => SetGlobalKey(p.ReadString())); }
 }
 
 public class Heightmap

@@ -107,6 +107,7 @@ namespace StandIn
                 var c = go.AddComponent<Character>();
                 c.m_name = "$enemy_" + boss.ToLowerInvariant().Replace("_", "");
                 c.m_boss = true;
+                c.m_defeatSetGlobalKey = "defeated_" + boss.ToLowerInvariant().Replace("_", "");
                 all.Add(go);
             }
             return all;

@@ -1,7 +1,14 @@
+using System.Collections.Generic;
+using UnityEngine;
+
 namespace Wonderland.Core.Data
 {
     public static class ShipAttachment
     {
+        /// <summary>How far from a ship's centre its helmsman can stand.</summary>
+        private const float HelmReach = 10f;
+        private static readonly List<ZDO> Nearby = new List<ZDO>();
+
         /// <summary>Whether a client (not the server) simulates the ship right now.</summary>
         public static bool IsSimulatedByClient(ZDO ship)
         {
@@ -9,7 +16,19 @@ namespace Wonderland.Core.Data
             return owner != 0L && owner != ZDOMan.GetSessionID();
         }
 
-        // TODO(issue 7): read what the stand-in's ship records of the player steering it.
-        public static bool IsSteeringShip(ConnectedCharacter character) => false;
+        /// <summary>Whether a ship near the character records the character's player id as the one at its helm.</summary>
+        public static bool IsSteeringShip(ConnectedCharacter character)
+        {
+            long playerId = character.PlayerId;
+            if (playerId == 0L || ZNetScene.instance == null) return false;
+            ZdoSpatialQuery.FindNear(character.Position, HelmReach, Nearby);
+            foreach (ZDO zdo in Nearby)
+            {
+                if (zdo.GetLong(ZDOVars.s_user, 0L) != playerId) continue;
+                GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
+                if (prefab != null && prefab.GetComponent<Ship>() != null) return true;
+            }
+            return false;
+        }
     }
 }
