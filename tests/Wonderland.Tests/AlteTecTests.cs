@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Linq;
+using AliceLink;
+using Newtonsoft.Json.Linq;
+using StandIn;
+using UnityEngine;
+using Wonderland.Subsystems.Storage;
+using Xunit;
+
+namespace Wonderland.Tests
+{
+    public class AlteTecTests
+    {
+        private static TestWorld Start(params string[] more) => TestWorld.Start(new[] {
+            "[20 - Alice Link]", "AliceLinkEnabled = true", "AliceLinkCrafting = true",
+            "[40 - AlteTec]", "AlteTecStatsEnabled = true", "AlteTecWriteSeconds = 10", "AlteTecActivityExport = true",
+            "AlteTecBaseExport = true", "AlteTecReportedExport = true", "AlteTecReportMinSeconds = 30" }.Concat(more).ToArray());
+
+        private static string PathOf(TestWorld w, string file) => Path.Combine(w.Root, "Wonderland", file);
+        private static JObject Read(TestWorld w, string file) => JObject.Parse(File.ReadAllText(PathOf(w, file)));
+        private static string Key(ZNetPeer peer) => StandInHost.PlayerIdFor(peer.m_uid).ToString();
+
+        private static ZDO Chest(TestWorld w, string prefab, Vector3 at, params (string item, int n)[] items)
+        {
+            ZDO zdo = w.Host.Spawn(prefab, at);
+            var inv = new Inventory("", null, 8, 4);
+            foreach (var (item, n) in items) inv.AddItem(Content.CreateItem(item, n));
+            ZdoInventoryIO.Save(zdo, inv);
+            return zdo;
+        }
+
+        private static Status? Report(AliceClient c, string skill, params (ReportedStat stat, uint n)[] deltas) =>
+            c.Request(Op.ReportStats, b => new ReportStatsReq
+            {
+                Deltas = deltas.Select(d => new ReportedStatDelta { Stat = d.stat, Delta = d.n }).ToList(),
+                TopSkill = skill, TopSkillLevel = 54, SkillLevelsSum = 300,
+            }.Write(b), out _);
+
+        [Fact]
+        public void ActivityFileFromWalkJumpShipBossAndCraft()
+        {
+            using var w = Start();
+            var walker = new AliceClient(w.Host, "Walker", new Vector3(10, 0, 10));
+            var jumper = w.Host.Connect("Jumper", new Vector3(20, 0, 10));
+            Assert.True((walker.Pair().Features & Feature.CraftFromChests) != 0);
+            ZDO boss = w.Host.Spawn("Eikthyr", new Vector3(15, 0, 40));
+            w.Host.Run(5.5f);
+            w.Host.KillBoss(jumper, boss);
+
+            Chest(w, "piece_chest_wood", new Vector3(12, 0, 12), ("Wood", 30));
+            Assert.Equal(Status.Ok, walker.Request(Op.CraftReserve, b => new CraftReserveReq
+            { Needs = { new CraftNeed { Item = "$item_wood", Amount = 7 } } }.Write(b), out LinkReader reply));
+            uint ticket = CraftReserveReply.Read(reply).Id;
+            Assert.Equal(Status.Ok, walker.Request(Op.CraftCommit, b => new CraftTicketReq { Id = ticket }.Write(b), out _));
+
+            for (int i = 1; i <= 5; i++)
+            {
+                w.Host.MoveCharacter(walker.Peer, new Vector3(10 + 20 * i, 0, 10));
+                if (i == 2) w.Host.MoveCharacter(jumper, new Vector3(20, 0, 2010));
+                if (i == 3) w.Host.Steer(jumper, w.Host.Spawn("Karve", new Vector3(22, 0, 2012)), true);
+                w.Host.Run(5f);
+            }
+            w.Host.Run(10f);
+
+            void Check()
+            {
+                var players = Read(w, "altetec_wonderland_activity.json")["players"];
+                var a = players[Key(walker.Peer)];
+                var b = players[Key(jumper)];
+                Assert.Equal(100L, (long)a["distance_travelled_metres_alltime"]);
+                Assert.Equal(0L, (long)b["distance_travelled_metres_alltime"]);
+                Assert.Equal("Meadows", (string)a["most_time_biome"]);
+                Assert.Equal(2, (int)b["biomes_visited"]);
+                Assert.Equal(0L, (long)a["sailing_seconds_alltime"]);
+                Assert.InRange((long)b["sailing_seconds_alltime"], 10L, 40L);
+                Assert.Equal(1, (int)a["boss_fights_alltime"]);
+                Assert.Equal(1, (int)b["boss_fights_alltime"]);
+                Assert.Equal(7L, (long)a["chest_materials_used_alltime"]);
+                Assert.Equal(JTokenType.Null, b["chest_materials_used_alltime"].Type);
+            }
+            Check();
+            Assert.Equal(7L, (long)Read(w, "altetec_wonderland_base.json")["companion"]["chest_materials_used_total_alltime"]);
+
+            w.Restart();
+            w.Host.Run(10f);
+            Check();
+            w.Host.Plugin.Config.Bind("40 - AlteTec", "AlteTecActivityExport", true).Value = false;
+            w.Host.Run(10f);
+            Assert.False(File.Exists(PathOf(w, "altetec_wonderland_activity.json")));
+            Assert.True(File.Exists(PathOf(w, "altetec_wonderland_base.json")));
+            Assert.Empty(w.Host.Errors);
+        }
+
+        [Fact]
+        public void ReportedFileFromReportFloodAndClear()
+        {
+            using var w = Start();
+            var c = new AliceClient(w.Host, "Reporter", new Vector3(0, 0, 0));
+            Assert.True((c.Pair().Features & Feature.ReportedStats) != 0);
+            w.Host.Run(30f);
+            Assert.Equal(Status.Ok, Report(c, "Swords", (ReportedStat.Crafts, 5), (ReportedStat.Kills, 3)));
+            w.Host.Run(10f);
+            var row = Read(w, "altetec_wonderland_reported.json")["players"][Key(c.Peer)];
+            Assert.Equal("Swords 54", (string)row["skill_top_reported"]);
+            Assert.Equal(5L, (long)row["crafts_reported_alltime"]);
+            Assert.Equal(3L, (long)row["enemies_killed_reported_alltime"]);
+
+            w.Host.Run(20f);
+            Assert.Equal(Status.Ok, Report(c, "Swords", (ReportedStat.Crafts, 10000)));
+            Assert.Contains(w.Host.Log, l => l.Contains("[Audit] StatReport") && l.Contains("10000 crafts"));
+            w.Host.Run(10f);
+            Assert.Equal(5L, (long)Read(w, "altetec_wonderland_reported.json")["players"][Key(c.Peer)]["crafts_reported_alltime"]);
+
+            Assert.Equal(Status.Ok, c.Request(Op.ClearReportedStats, b => { }, out _));
+            w.Host.Run(10f);
+            Assert.Null(Read(w, "altetec_wonderland_reported.json")["players"][Key(c.Peer)]);
+        }
+
+        [Fact]
+        public void BaseFileFromStockPassAndBlocks()
+        {
+            using var w = Start();
+            Chest(w, "piece_chest_wood", new Vector3(0, 0, 0), ("Wood", 50), ("Stone", 20));
+            Chest(w, "Karve", new Vector3(900, 0, 900), ("Wood", 10), ("Coal", 5));
+            Chest(w, "Player_tombstone", new Vector3(5, 0, 5), ("Resin", 40));
+            // The pass that began with the world saw no chests; the next one starts 600 s later.
+            w.Host.Run(600f, 1f);
+            JObject doc = Read(w, "altetec_wonderland_base.json");
+            var stock = doc["stock"];
+            // Prefab names ("Wood") once the vacuum knows them, the shared name's tail ("wood") before.
+            Assert.Equal("{\"coal\":5,\"stone\":20,\"wood\":60}", stock["stock_by_item"].ToString(Newtonsoft.Json.Formatting.None).ToLowerInvariant());
+            Assert.Equal(2, (int)stock["stock_containers_counted"]);
+            Assert.Equal(85L, (long)stock["stock_items_total"]);
+            Assert.NotNull(doc["production"]["stations_visited_recently"]);
+            Assert.NotNull(doc["automation_last_24h"]["vacuum_items_moved_last_24h"]);
+            Assert.Equal(0, (int)doc["companion"]["companion_players_online"]);
+            Assert.Equal(10, (int)doc["intervals"]["write_seconds"]);
+            Assert.False(string.IsNullOrEmpty((string)doc["tracking_since"]));
+        }
+    }
+}
