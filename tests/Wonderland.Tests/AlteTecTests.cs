@@ -138,5 +138,94 @@ namespace Wonderland.Tests
             Assert.Equal(10, (int)doc["intervals"]["write_seconds"]);
             Assert.False(string.IsNullOrEmpty((string)doc["tracking_since"]));
         }
-    }
+    
+        private static JToken Row(TestWorld w, ZNetPeer peer)
+        {
+            w.Host.Run(10f);
+            return Read(w, "altetec_wonderland_activity.json")["players"][Key(peer)];
+        }
+
+        [Fact]
+        public void DistanceStepsOverTheCapAndGapsAcrossAReconnectAreNotTravel()
+        {
+            using var w = Start();
+            ZNetPeer p = w.Host.Connect("Runner", new Vector3(0, 0, 0), uid: 5000);
+            w.Host.Run(7f);
+            // Sweeps come every 5 s: 30 m/s allows 150 m a sweep.
+            foreach (float x in new[] { 140f, 300f, 320f })
+            {
+                w.Host.MoveCharacter(p, new Vector3(x, 0, 0));
+                w.Host.Run(7f);
+            }
+            w.Host.Disconnect(p);
+            w.Host.Run(7f);
+            p = w.Host.Connect("Runner", new Vector3(400, 0, 0), uid: 5000);
+            w.Host.Run(7f);
+            w.Host.MoveCharacter(p, new Vector3(410, 0, 0));
+            w.Host.Run(7f);
+            Assert.Equal(170L, (long)Row(w, p)["distance_travelled_metres_alltime"]);
+        }
+
+        [Fact]
+        public void BossCreditIsWithin60MetresOfTheLastSightingAndOnlyOnce()
+        {
+            using var w = Start();
+            // 58 m and 64 m away in 3D, both 50 m on the ground.
+            ZNetPeer near = w.Host.Connect("Near", new Vector3(0, 30, 50));
+            ZNetPeer far = w.Host.Connect("Far", new Vector3(0, 40, 50));
+            ZDO boss = w.Host.Spawn("Eikthyr", Vector3.zero);
+            w.Host.Run(6f);
+            w.Host.KillBoss(near, boss);
+            // No sighting since the last defeat: nobody is credited again.
+            w.Host.KillBoss(near, w.Host.Spawn("Eikthyr", Vector3.zero));
+            // A sighting older than 900 s is forgotten.
+            boss = w.Host.Spawn("Eikthyr", Vector3.zero);
+            w.Host.Run(6f);
+            boss.SetPosition(new Vector3(2000, 0, 0));
+            w.Host.Run(905f, 1f);
+            w.Host.KillBoss(near, boss);
+            Assert.Equal(1, (int)Row(w, near)["boss_fights_alltime"]);
+            Assert.Equal(0, (int)Row(w, far)["boss_fights_alltime"]);
+        }
+
+        [Fact]
+        public void ReportsOverTheLimitsOrWithRepeatsRecordNothing()
+        {
+            using var w = Start();
+            var c = new AliceClient(w.Host, "Reporter", Vector3.zero);
+            c.Pair();
+            w.Host.Run(25f);
+            // A window under a minute is judged as one: 61 crafts is over the 60.
+            Assert.Equal(Status.Ok, Report(c, "Swords", (ReportedStat.Crafts, 61)));
+            Assert.Contains(w.Host.Log, l => l.Contains("[Audit] StatReport") && l.Contains("61 crafts"));
+            w.Host.Run(25f);
+            Assert.Equal(Status.BadRequest, Report(c, "Swords", (ReportedStat.Kills, 1), (ReportedStat.Kills, 1)));
+            w.Host.Run(25f);
+            Assert.Equal(Status.BadRequest, Report(c, "Swords", (ReportedStat.Trees, 1_000_001)));
+            w.Host.Run(25f);
+            // 75 s since the dropped report allows 75; a skill name with a digit is not taken.
+            Assert.Equal(Status.Ok, Report(c, "Sw0rds", (ReportedStat.Crafts, 70), (ReportedStat.BossKills, 1)));
+            w.Host.Run(10f);
+            var row = Read(w, "altetec_wonderland_reported.json")["players"][Key(c.Peer)];
+            Assert.Equal(70L, (long)row["crafts_reported_alltime"]);
+            Assert.Equal(0L, (long)row["enemies_killed_reported_alltime"]);
+            Assert.Equal(0L, (long)row["trees_chopped_reported_alltime"]);
+            Assert.Equal(JTokenType.Null, row["skill_top_reported"].Type);
+        }
+
+        [Fact]
+        public void StockKeepsTheTopItemsWithTiesByNameAndNoneAtZero()
+        {
+            using var w = Start("AlteTecStockTopItems = 2");
+            Chest(w, "piece_chest", Vector3.zero, ("Wood", 50), ("Stone", 50), ("Coal", 10));
+            w.Host.Run(600f, 1f);
+            var stock = Read(w, "altetec_wonderland_base.json")["stock"];
+            Assert.Equal(new[] { "stone", "wood" }, ((JObject)stock["stock_by_item"]).Properties().Select(p => p.Name.ToLowerInvariant()));
+            Assert.Equal(3, (int)stock["stock_item_types"]);
+            Assert.Equal(110L, (long)stock["stock_items_total"]);
+            w.Host.Plugin.Config.Bind("40 - AlteTec", "AlteTecStockTopItems", 40).Value = 0;
+            w.Host.Run(10f);
+            Assert.Null(Read(w, "altetec_wonderland_base.json")["stock"]);
+        }
+}
 }

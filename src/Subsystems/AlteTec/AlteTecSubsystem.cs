@@ -55,6 +55,8 @@ namespace Wonderland.Subsystems.AlteTec
         public void Shutdown()
         {
             AlteTecStats.Unload();
+            // With the registry gone a sweep only drops the saved positions, so none outlives the session.
+            AlteTecActivity.Sweep(0f, ConnectedCharacters.All());
             AlteTecBase.Reset();
         }
 
