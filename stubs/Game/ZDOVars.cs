@@ -33,4 +33,5 @@ public static class ZDOVars
     public static readonly int s_chestItem = "ChestItem".GetStableHashCode();
     public static readonly int s_legItem = "LegItem".GetStableHashCode();
     public static readonly int s_helmetItem = "HelmetItem".GetStableHashCode();
+    public static readonly int s_user = "user".GetStableHashCode();
 }

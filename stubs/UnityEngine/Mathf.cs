@@ -17,7 +17,8 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
     }
 
-    // Moves only with the host harness's frame loop.
+    // Moves only with the host harness's frame loop; a new host in the same process carries on from where the
+    // last one stopped, so the mod's static timers never see the clock go back.
     public static class Time
     {
         public static float deltaTime { get; internal set; }
@@ -25,7 +26,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
 
-        internal static void Reset() { deltaTime = 0f; time = 0f; realtimeSinceStartup = 0f; frameCount = 0; }
+        internal static void Reset() { deltaTime = 0f; }
 
         internal static void Advance(float dt)
         {
