@@ -15,7 +15,8 @@ public partial class ZDOMan
     private readonly Dictionary<ZDOID, ZDO> _objects = new Dictionary<ZDOID, ZDO>();
     private readonly Dictionary<Vector2i, List<ZDO>> _sectors = new Dictionary<Vector2i, List<ZDO>>();
     private List<Vector2i> _sectorOrder;
-    private uint _nextUid = 1;
+    // Process-wide, so a later host in the same process never reuses an earlier one's ids.
+    private static uint _nextUid = 1;
 
     public ZDOMan(long sessionID)
     {
@@ -196,7 +197,7 @@ public partial class ZDOMan
         _objects.Clear();
         _sectors.Clear();
         _sectorOrder = null;
-        _nextUid = Math.Max(1u, pkg.ReadUInt());
+        _nextUid = Math.Max(_nextUid, pkg.ReadUInt());
         int n = pkg.ReadInt();
         for (int i = 0; i < n; i++)
         {

@@ -17,7 +17,8 @@ namespace StandIn
 
         private readonly ManualLogSource _unityLog = new ManualLogSource("Unity");
         private readonly Dictionary<long, uint> _clientIds = new Dictionary<long, uint>();
-        private long _nextPeerUid = 1000L;
+        // Process-wide, like ZDO ids: a client of a later host never meets what the mod kept of an earlier one's.
+        private static long _nextPeerUid = 1000L;
         private static long s_msgCounter;
 
         public string ConfigRoot { get; }
