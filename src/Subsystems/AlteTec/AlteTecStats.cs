@@ -9,14 +9,13 @@ using Wonderland.Core.Data;
 namespace Wonderland.Subsystems.AlteTec
 {
     /// <summary>
-    /// The AlteTec registry: the all-time figures per player and server-wide, kept in
-    /// "altetec_wonderland.json" in the Wonderland config folder. Loaded at world ready and saved
-    /// whenever something marked it dirty, so the figures survive a restart.
+    /// The AlteTec registry: the all-time figures per player and server-wide, kept per world in
+    /// "Wonderland.AlteTec.{world}.json" in the config folder (the exports read it; it is not one of
+    /// them). Loaded at world ready and saved whenever something marked it dirty, so the figures
+    /// survive a restart.
     /// </summary>
     public static class AlteTecStats
     {
-        public const string FileName = "altetec_wonderland.json";
-
         private static bool _dirty;
 
         public static bool Enabled => WonderlandConfig.AlteTecStatsEnabled?.Value ?? false;
@@ -26,7 +25,7 @@ namespace Wonderland.Subsystems.AlteTec
 
         public static Registry Current { get; private set; } = new Registry();
 
-        public static string FilePath() => Path.Combine(Paths.ConfigPath, "Wonderland", FileName);
+        public static string FilePath() => Path.Combine(Paths.ConfigPath, "Wonderland.AlteTec." + ZNet.instance.GetWorldName() + ".json");
 
         /// <summary>UTC, to the second, as every AlteTec file carries it.</summary>
         public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
