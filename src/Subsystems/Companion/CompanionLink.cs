@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using Wonderland;
@@ -73,8 +74,8 @@ namespace Wonderland.Subsystems.Companion
             /// <summary>When this client last sent a <c>ReportStats</c>. -1 until the first one.</summary>
             public float LastReportAt = -1f;
 
-            /// <summary>Last time each request arrived, indexed by op.</summary>
-            public readonly float[] LastOpAt = new float[256];
+            /// <summary>Last time each request arrived, indexed by op; minus infinity before the first.</summary>
+            public readonly float[] LastOpAt = Enumerable.Repeat(float.NegativeInfinity, 256).ToArray();
         }
 
         public static bool PatchReady;

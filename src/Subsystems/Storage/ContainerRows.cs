@@ -10,7 +10,7 @@ namespace Wonderland.Subsystems.Storage
     {
         public static bool IsEnabled => WonderlandConfig.ContainerRowsEnabled?.Value ?? false;
 
-        public static int Multiplier => Mathf.Clamp(WonderlandConfig.ContainerRowsMultiplier?.Value ?? 2, 1, 4);
+        public static int Multiplier => Math.Max(1, WonderlandConfig.ContainerRowsMultiplier?.Value ?? 2);
 
         /// <summary>Player-built chests and ship holds, not tombstones or world loot.</summary>
         public static bool IsPlayerBuilt(GameObject prefab) =>

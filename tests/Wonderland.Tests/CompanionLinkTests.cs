@@ -1,0 +1,201 @@
+using System.Collections.Generic;
+using System.Linq;
+using AliceLink;
+using UnityEngine;
+using Wonderland.Core;
+using Wonderland.Subsystems.Companion;
+using Xunit;
+
+namespace Wonderland.Tests
+{
+    public class CompanionLinkTests
+    {
+        private static readonly string[] Link = { "[20 - Alice Link]", "AliceLinkEnabled = true", "AliceLinkContainers = true" };
+
+        private static int Audits(TestWorld w, string what = "") => w.Host.Log.Count(l => l.Contains("[Audit]") && l.Contains(what));
+
+        private static int Chats(TestWorld w, ZNetPeer to) =>
+            w.Host.RoutedReceived(to).Count(d => d.m_methodHash == "ChatMessage".GetStableHashCode());
+
+        private static List<Status> Statuses(AliceClient c) =>
+            c.Messages(MsgKind.Reply).Select(r => { r.U32(); return (Status)r.U8(); }).ToList();
+
+        [Fact]
+        public void PairsThroughTheStart()
+        {
+            using var w = TestWorld.Start(Link);
+            var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
+            var console = new AliceClient(w.Host, "Cy", Vector3.zero, "Xbox");
+            float connected = Time.time;
+            var adverts = new List<float>();
+            for (int i = 0; i < 800; i++)
+            {
+                int n = ann.Messages(MsgKind.Advertise).Count;
+                w.Host.Frame();
+                if (ann.Messages(MsgKind.Advertise).Count > n) adverts.Add(Time.time - connected);
+            }
+            Assert.Equal(3, adverts.Count);
+            Assert.InRange(adverts[0], 3f, 4.1f);
+            Assert.InRange(adverts[1] - adverts[0], 9.9f, 10.1f);
+            Assert.InRange(adverts[2] - adverts[0], 19.9f, 20.1f);
+            Assert.Empty(console.Received());
+            AdvertiseMsg ad = AdvertiseMsg.Read(ann.Messages(MsgKind.Advertise)[0]);
+            Assert.Equal("1.12.4", ad.ServerVersion);
+
+            Assert.Null(ann.Request(Op.OpenContainer, x => x.Ref(default), out _));
+            ann.Send(LinkEnvelope.EncodeHello(new HelloMsg { Features = Feature.ReliableOpen, Nonce = ad.Nonce + 1 }));
+            w.Host.Frame();
+            Assert.Empty(ann.Messages(MsgKind.Welcome));
+
+            WelcomeMsg welcome = ann.Pair();
+            Assert.Equal(1, welcome.Proto);
+            Assert.Equal(Feature.ReliableOpen, welcome.Features);
+            Assert.Equal(8f, welcome.Params.GetF32(ParamKey.OpenRange, 0f));
+            Assert.Equal(12f, welcome.Params.GetF32(ParamKey.StationRange, 0f));
+            Assert.Equal(128, welcome.Params.GetU16(ParamKey.AreaMaxRows, 0));
+            Assert.False(welcome.Params.Has(ParamKey.ContainerSpecs));
+            Assert.Equal(Status.BadRequest, ann.Request((Op)99, null, out _));
+            Assert.Equal(Status.Disabled, ann.Request(Op.QueryStations, null, out _));
+            Assert.Equal(1, CompanionLink.PairedCount);
+        }
+
+        [Fact]
+        public void NoCommonProtocolGetsAnEmptyWelcomeAndNoMoreAdverts()
+        {
+            using var w = TestWorld.Start(Link);
+            var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
+            var bob = new AliceClient(w.Host, "Bob", Vector3.zero);
+            WelcomeMsg refused = ann.Pair(protoMin: 2, protoMax: 3);
+            Assert.Equal((0, Feature.None, 0), (refused.Proto, refused.Features, refused.Params.Count));
+            Assert.Equal(1, bob.Pair(protoMin: 0, protoMax: 5).Proto);
+            w.Host.Run(30f);
+            Assert.Single(ann.Messages(MsgKind.Advertise));
+            Assert.Null(ann.Request(Op.OpenContainer, x => x.Ref(default), out _));
+            Assert.Equal(1, CompanionLink.PairedCount);
+        }
+
+        [Fact]
+        public void RateLimitAndPerOpSpacing()
+        {
+            using var w = TestWorld.Start(Link);
+            var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
+            ann.Pair();
+            Status? Open() => ann.Request(Op.OpenContainer, x => x.Ref(default), out _);
+            Assert.Equal(Status.BadRequest, Open());
+            Assert.Equal(Status.RateLimited, Open());
+            w.Host.Run(0.3f);
+            Assert.Equal(Status.RateLimited, Open());
+            w.Host.Run(0.1f);
+            Assert.Equal(Status.BadRequest, Open());   // the window runs from the last accepted one
+
+            w.Host.Run(2f);
+            w.Host.ClearInbox(ann.Peer);
+            int audits = Audits(w);
+            for (uint i = 0; i < 50; i++) ann.Send(LinkEnvelope.EncodeRequest(100 + i, (Op)99));
+            w.Host.Frame();
+            List<Status> replies = Statuses(ann);
+            Assert.Equal(40, replies.Count(s => s == Status.BadRequest));
+            Assert.Equal(1, replies.Count(s => s == Status.RateLimited));
+            Assert.Equal(41, replies.Count);
+            Assert.Equal(audits + 1, Audits(w, "AliceLink: Ann"));
+        }
+
+        [Fact]
+        public void SettingsArePushedAndSwitchingOffUnpairs()
+        {
+            using var w = TestWorld.Start(Link);
+            var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
+            ann.Pair();
+            w.Host.ClearInbox(ann.Peer);
+            WonderlandConfig.AliceLinkOpenRange.Value = 15f;
+            w.Host.Run(2.5f);
+            LinkReader push = Assert.Single(ann.Pushes(PushEvent.SettingsChanged));
+            Assert.Equal(15f, ParamBag.Read(push).GetF32(ParamKey.OpenRange, 0f));
+            Assert.Empty(ann.Messages(MsgKind.Welcome));
+
+            WonderlandConfig.AliceLinkContainers.Value = false;
+            w.Host.Run(2.5f);
+            WelcomeMsg narrowed = WelcomeMsg.Read(Assert.Single(ann.Messages(MsgKind.Welcome)));
+            Assert.Equal((1, Feature.None), (narrowed.Proto, narrowed.Features));
+
+            w.Host.ClearInbox(ann.Peer);
+            int audits = Audits(w);
+            WonderlandConfig.AliceLinkEnabled.Value = false;
+            w.Host.Frame();
+            WelcomeMsg bye = WelcomeMsg.Read(Assert.Single(ann.Messages(MsgKind.Welcome)));
+            Assert.Equal((0, Feature.None, 0), (bye.Proto, bye.Features, bye.Params.Count));
+            ann.Send(LinkEnvelope.EncodeRequest(9, Op.OpenContainer, x => x.Ref(default)));
+            w.Host.Frame();
+            Assert.Single(ann.Received());
+            Assert.Equal(audits, Audits(w));
+            Assert.Contains(w.Host.Log, l => l.Contains("Ann: a link packet that was already on the wire"));
+            Assert.Equal(0, CompanionLink.PairedCount);
+        }
+
+        [Fact]
+        public void WelcomeCarriesContainerSpecsWhenRowsAreOn()
+        {
+            using var w = TestWorld.Start(Link.Concat(new[] { "[31 - Container Rows]", "ContainerRowsEnabled = true",
+                "ContainerRowsMultiplier = 3", "ContainerRowsExcludedContainers = piece_chest_private" }).ToArray());
+            var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
+            WelcomeMsg welcome = ann.Pair();
+            Assert.Equal(Feature.ReliableOpen | Feature.ContainerRows, welcome.Features);
+            var specs = welcome.Params.GetSpecs().ToDictionary(s => s.Prefab, s => (s.Width, s.Height));
+            Assert.Equal(new Dictionary<string, (byte, byte)>
+            {
+                ["piece_chest_wood"] = (5, 6), ["piece_chest"] = (6, 12), ["piece_chest_blackmetal"] = (8, 12), ["Karve"] = (2, 6),
+            }, specs);
+
+            w.Host.ClearInbox(ann.Peer);
+            WonderlandConfig.ContainerRowsEnabled.Value = false;
+            w.Host.Run(2.5f);
+            WelcomeMsg off = WelcomeMsg.Read(Assert.Single(ann.Messages(MsgKind.Welcome)));
+            Assert.Equal(Feature.ReliableOpen, off.Features);
+            Assert.False(off.Params.Has(ParamKey.ContainerSpecs));
+        }
+
+        [Fact]
+        public void GateDropsForgedSendersExemptsAdminsAndRoutesAlicePackets()
+        {
+            using var w = TestWorld.Start(Link);
+            var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
+            var bob = new AliceClient(w.Host, "Bob", Vector3.zero);
+            ZNetPeer cy = w.Host.Connect("Cy", Vector3.zero);
+            Assert.Equal(1, ann.Pair().Proto);
+
+            w.Host.SendRoutedForged(ann.Peer, cy.m_uid, bob.Peer.m_uid, "ChatMessage", "hi");
+            Assert.Equal(0, Chats(w, bob.Peer));
+            Assert.Equal(1, Audits(w, "RoutedSender: Ann"));
+            w.Host.SendRouted(ann.Peer, bob.Peer.m_uid, "ChatMessage", "hi");
+            Assert.Equal(1, Chats(w, bob.Peer));
+            w.Host.Net.m_adminList.Add(ann.Peer.m_socket.GetHostName());
+            w.Host.SendRoutedForged(ann.Peer, cy.m_uid, bob.Peer.m_uid, "ChatMessage", "hi");
+            Assert.Equal(2, Chats(w, bob.Peer));
+
+            int bobAlice = w.Host.Inbox(bob.Peer, "ALICE_C2S").Count;
+            w.Host.SendRouted(ann.Peer, bob.Peer.m_uid, "ALICE_C2S", new ZPackage(LinkEnvelope.EncodeRequest(77, (Op)99)));
+            Assert.Contains(Status.BadRequest, Statuses(ann));
+            Assert.Equal(bobAlice, w.Host.Inbox(bob.Peer, "ALICE_C2S").Count);
+
+            int annInbox = ann.Received().Count;
+            w.Host.SendRouted(bob.Peer, ann.Peer.m_uid, "ALICE_S2C", new ZPackage(LinkEnvelope.EncodePush(PushEvent.SettingsChanged)));
+            Assert.Equal(annInbox, ann.Received().Count);
+            Assert.Equal(1, Audits(w, "AliceLink: Bob"));
+        }
+
+        [Fact]
+        public void LeavingPeerEndsItsSessionAndGateState()
+        {
+            using var w = TestWorld.Start(Link);
+            var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
+            ann.Pair();
+            long uid = ann.Peer.m_uid;
+            w.Host.SendRoutedForged(ann.Peer, 42L, ZRoutedRpc.Everybody, "ChatMessage", "hi");
+            w.Host.Disconnect(ann.Peer);
+            Assert.Equal(0, CompanionLink.PairedCount);
+            ZNetPeer again = w.Host.Connect("Ann", Vector3.zero, uid: uid);
+            w.Host.SendRoutedForged(again, 42L, ZRoutedRpc.Everybody, "ChatMessage", "hi");
+            Assert.Equal(2, Audits(w, "RoutedSender: Ann"));
+        }
+    }
+}
