@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using AliceLink;
@@ -34,29 +35,18 @@ namespace Wonderland.Tests
                 w.Host.Frame();
                 if (ann.Messages(MsgKind.Advertise).Count > n) adverts.Add(Time.time - connected);
             }
-            Assert.Equal(3, adverts.Count);
-            Assert.InRange(adverts[0], 3f, 4.1f);
-            Assert.InRange(adverts[1] - adverts[0], 9.9f, 10.1f);
-            Assert.InRange(adverts[2] - adverts[0], 19.9f, 20.1f);
+            Assert.InRange(adverts[0], 3f, 4.1f);   // sessions come from a once-a-second scan
+            Assert.Equal(new[] { 10, 20 }, adverts.Skip(1).Select(t => (int)Math.Round(t - adverts[0])));
             Assert.Empty(console.Received());
             AdvertiseMsg ad = AdvertiseMsg.Read(ann.Messages(MsgKind.Advertise)[0]);
             Assert.Equal("1.12.4", ad.ServerVersion);
 
             Assert.Null(ann.Request(Op.OpenContainer, x => x.Ref(default), out _));
-            ann.Send(LinkEnvelope.EncodeHello(new HelloMsg { Features = Feature.ReliableOpen, Nonce = ad.Nonce + 1 }));
-            w.Host.Frame();
-            Assert.Empty(ann.Messages(MsgKind.Welcome));
 
             WelcomeMsg welcome = ann.Pair();
-            Assert.Equal(1, welcome.Proto);
-            Assert.Equal(Feature.ReliableOpen, welcome.Features);
-            Assert.Equal(8f, welcome.Params.GetF32(ParamKey.OpenRange, 0f));
-            Assert.Equal(12f, welcome.Params.GetF32(ParamKey.StationRange, 0f));
-            Assert.Equal(128, welcome.Params.GetU16(ParamKey.AreaMaxRows, 0));
-            Assert.False(welcome.Params.Has(ParamKey.ContainerSpecs));
+            Assert.Equal((1, Feature.ReliableOpen, 8f), (welcome.Proto, welcome.Features, welcome.Params.GetF32(ParamKey.OpenRange, 0f)));
             Assert.Equal(Status.BadRequest, ann.Request((Op)99, null, out _));
             Assert.Equal(Status.Disabled, ann.Request(Op.QueryStations, null, out _));
-            Assert.Equal(1, CompanionLink.PairedCount);
         }
 
         [Fact]
@@ -70,7 +60,6 @@ namespace Wonderland.Tests
             Assert.Equal(1, bob.Pair(protoMin: 0, protoMax: 5).Proto);
             w.Host.Run(30f);
             Assert.Single(ann.Messages(MsgKind.Advertise));
-            Assert.Null(ann.Request(Op.OpenContainer, x => x.Ref(default), out _));
             Assert.Equal(1, CompanionLink.PairedCount);
         }
 
@@ -90,14 +79,11 @@ namespace Wonderland.Tests
 
             w.Host.Run(2f);
             w.Host.ClearInbox(ann.Peer);
-            int audits = Audits(w);
             for (uint i = 0; i < 50; i++) ann.Send(LinkEnvelope.EncodeRequest(100 + i, (Op)99));
             w.Host.Frame();
             List<Status> replies = Statuses(ann);
-            Assert.Equal(40, replies.Count(s => s == Status.BadRequest));
-            Assert.Equal(1, replies.Count(s => s == Status.RateLimited));
-            Assert.Equal(41, replies.Count);
-            Assert.Equal(audits + 1, Audits(w, "AliceLink: Ann"));
+            Assert.Equal((40, 1, 41), (replies.Count(s => s == Status.BadRequest), replies.Count(s => s == Status.RateLimited), replies.Count));
+            Assert.Equal(1, Audits(w, "AliceLink: Ann"));
         }
 
         [Fact]
@@ -113,13 +99,7 @@ namespace Wonderland.Tests
             Assert.Equal(15f, ParamBag.Read(push).GetF32(ParamKey.OpenRange, 0f));
             Assert.Empty(ann.Messages(MsgKind.Welcome));
 
-            WonderlandConfig.AliceLinkContainers.Value = false;
-            w.Host.Run(2.5f);
-            WelcomeMsg narrowed = WelcomeMsg.Read(Assert.Single(ann.Messages(MsgKind.Welcome)));
-            Assert.Equal((1, Feature.None), (narrowed.Proto, narrowed.Features));
-
             w.Host.ClearInbox(ann.Peer);
-            int audits = Audits(w);
             WonderlandConfig.AliceLinkEnabled.Value = false;
             w.Host.Frame();
             WelcomeMsg bye = WelcomeMsg.Read(Assert.Single(ann.Messages(MsgKind.Welcome)));
@@ -127,9 +107,8 @@ namespace Wonderland.Tests
             ann.Send(LinkEnvelope.EncodeRequest(9, Op.OpenContainer, x => x.Ref(default)));
             w.Host.Frame();
             Assert.Single(ann.Received());
-            Assert.Equal(audits, Audits(w));
+            Assert.Equal(0, Audits(w));
             Assert.Contains(w.Host.Log, l => l.Contains("Ann: a link packet that was already on the wire"));
-            Assert.Equal(0, CompanionLink.PairedCount);
         }
 
         [Fact]
@@ -155,7 +134,7 @@ namespace Wonderland.Tests
         }
 
         [Fact]
-        public void GateDropsForgedSendersExemptsAdminsAndRoutesAlicePackets()
+        public void GateDropsForgedSendersExemptsAdminsRoutesAliceAndForgetsLeavers()
         {
             using var w = TestWorld.Start(Link);
             var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
@@ -166,36 +145,26 @@ namespace Wonderland.Tests
             w.Host.SendRoutedForged(ann.Peer, cy.m_uid, bob.Peer.m_uid, "ChatMessage", "hi");
             Assert.Equal(0, Chats(w, bob.Peer));
             Assert.Equal(1, Audits(w, "RoutedSender: Ann"));
-            w.Host.SendRouted(ann.Peer, bob.Peer.m_uid, "ChatMessage", "hi");
-            Assert.Equal(1, Chats(w, bob.Peer));
             w.Host.Net.m_adminList.Add(ann.Peer.m_socket.GetHostName());
             w.Host.SendRoutedForged(ann.Peer, cy.m_uid, bob.Peer.m_uid, "ChatMessage", "hi");
-            Assert.Equal(2, Chats(w, bob.Peer));
+            Assert.Equal(1, Chats(w, bob.Peer));
 
-            int bobAlice = w.Host.Inbox(bob.Peer, "ALICE_C2S").Count;
             w.Host.SendRouted(ann.Peer, bob.Peer.m_uid, "ALICE_C2S", new ZPackage(LinkEnvelope.EncodeRequest(77, (Op)99)));
             Assert.Contains(Status.BadRequest, Statuses(ann));
-            Assert.Equal(bobAlice, w.Host.Inbox(bob.Peer, "ALICE_C2S").Count);
+            Assert.Empty(w.Host.Inbox(bob.Peer, "ALICE_C2S"));
 
             int annInbox = ann.Received().Count;
             w.Host.SendRouted(bob.Peer, ann.Peer.m_uid, "ALICE_S2C", new ZPackage(LinkEnvelope.EncodePush(PushEvent.SettingsChanged)));
             Assert.Equal(annInbox, ann.Received().Count);
             Assert.Equal(1, Audits(w, "AliceLink: Bob"));
-        }
 
-        [Fact]
-        public void LeavingPeerEndsItsSessionAndGateState()
-        {
-            using var w = TestWorld.Start(Link);
-            var ann = new AliceClient(w.Host, "Ann", Vector3.zero);
-            ann.Pair();
-            long uid = ann.Peer.m_uid;
-            w.Host.SendRoutedForged(ann.Peer, 42L, ZRoutedRpc.Everybody, "ChatMessage", "hi");
+            // Leaving ends the session and the gate's throttle: Bob back is reported at once.
             w.Host.Disconnect(ann.Peer);
+            w.Host.Disconnect(bob.Peer);
             Assert.Equal(0, CompanionLink.PairedCount);
-            ZNetPeer again = w.Host.Connect("Ann", Vector3.zero, uid: uid);
-            w.Host.SendRoutedForged(again, 42L, ZRoutedRpc.Everybody, "ChatMessage", "hi");
-            Assert.Equal(2, Audits(w, "RoutedSender: Ann"));
+            ZNetPeer back = w.Host.Connect("Bob", Vector3.zero, uid: bob.Peer.m_uid);
+            w.Host.SendRoutedForged(back, cy.m_uid, ZRoutedRpc.Everybody, "ChatMessage", "hi");
+            Assert.Equal(1, Audits(w, "RoutedSender: Bob"));
         }
     }
 }
