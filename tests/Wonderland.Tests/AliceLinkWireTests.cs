@@ -41,7 +41,7 @@ namespace Wonderland.Tests
             RoundTrip(new AdvertiseMsg { ProtoMin = 1, ProtoMax = 2, ServerVersion = "1.12.4", Nonce = 0xDEADBEEF }, AdvertiseMsg.Read);
             RoundTrip(new HelloMsg { ProtoMin = 2, ProtoMax = 3, ClientVersion = "a1", Features = Feature.VacuumCoop | Feature.BuildFromChests, Nonce = 9 }, HelloMsg.Read);
             RoundTrip(new WelcomeMsg { Proto = 1, Features = Feature.ContainerRows, Params = bag }, WelcomeMsg.Read);
-            RoundTrip(new List<StationStatus> { new StationStatus { Id = chest, Kind = StationKind.Smelter, Flags = StationFlags.FuelOn, Reason = StationReason.WaitingFuel, NoteAgeSeconds = 12, Prefab = "smelter", X = 1, Y = 2, Z = 3 } },
+            RoundTrip(new List<StationStatus> { new StationStatus { Id = chest, Kind = StationKind.Other, Flags = StationFlags.FuelOn, Reason = StationReason.WaitingFuel, NoteAgeSeconds = 12, Prefab = "smelter", X = 1, Y = 2, Z = 3 } },
                 (m, w) => StationStatus.WriteList(w, m), StationStatus.ReadList);
             RoundTrip(new QueryStationsReq { Mode = QueryStationsReq.ModeIds, Radius = 4f, Ids = { chest, new ZdoRef(3, 4) } }, QueryStationsReq.Read);
             RoundTrip(new SetStationPrefsReq { Id = chest, Mask = StationFlags.All, Values = StationFlags.OreOn, Toggle = true }, SetStationPrefsReq.Read);
