@@ -30,6 +30,16 @@ namespace Wonderland.Tests
             return zdo;
         }
 
+        /// <summary>The base file once the stock pass 600 s after the world's start is in it: the pass ends and is
+        /// written a frame or a write interval past the 600 s when the summed clock or its per-frame time budget
+        /// falls short.</summary>
+        private static JObject BaseAfterTheNextPass(TestWorld w)
+        {
+            w.Host.Run(600f, 1f);
+            for (int i = 0; i < 30 && (int)Read(w, "altetec_wonderland_base.json")["stock"]["stock_containers_counted"] == 0; i++) w.Host.Frame(1f);
+            return Read(w, "altetec_wonderland_base.json");
+        }
+
         private static Status? Report(AliceClient c, string skill, params (ReportedStat stat, uint n)[] deltas) =>
             c.Request(Op.ReportStats, b => new ReportStatsReq
             {
@@ -125,8 +135,7 @@ namespace Wonderland.Tests
             Chest(w, "Karve", new Vector3(900, 0, 900), ("Wood", 10), ("Coal", 5));
             Chest(w, "Player_tombstone", new Vector3(5, 0, 5), ("Resin", 40));
             // The pass that began with the world saw no chests; the next one starts 600 s later.
-            w.Host.Run(600f, 1f);
-            JObject doc = Read(w, "altetec_wonderland_base.json");
+            JObject doc = BaseAfterTheNextPass(w);
             var stock = doc["stock"];
             // Prefab names ("Wood") once the vacuum knows them, the shared name's tail ("wood") before.
             Assert.Equal("{\"coal\":5,\"stone\":20,\"wood\":60}", stock["stock_by_item"].ToString(Newtonsoft.Json.Formatting.None).ToLowerInvariant());
@@ -218,8 +227,7 @@ namespace Wonderland.Tests
         {
             using var w = Start("AlteTecStockTopItems = 2");
             Chest(w, "piece_chest", Vector3.zero, ("Wood", 50), ("Stone", 50), ("Coal", 10));
-            w.Host.Run(600f, 1f);
-            var stock = Read(w, "altetec_wonderland_base.json")["stock"];
+            var stock = BaseAfterTheNextPass(w)["stock"];
             Assert.Equal(new[] { "stone", "wood" }, ((JObject)stock["stock_by_item"]).Properties().Select(p => p.Name.ToLowerInvariant()));
             Assert.Equal(3, (int)stock["stock_item_types"]);
             Assert.Equal(110L, (long)stock["stock_items_total"]);

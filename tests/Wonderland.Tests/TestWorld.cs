@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using AliceLink;
 using HarmonyLib;
 using StandIn;
@@ -45,6 +46,11 @@ namespace Wonderland.Tests
             {
                 Host.Kill();
                 new Harmony(WonderlandPlugin.Guid).UnpatchAll(WonderlandPlugin.Guid);
+                // A crash ends the process and the dead plugin's handlers on the mod's static events with it;
+                // here the process goes on, so drop them before the new plugin subscribes its own.
+                foreach (Type t in typeof(WonderlandPlugin).Assembly.GetTypes())
+                    foreach (EventInfo e in t.GetEvents(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                        t.GetField(e.Name, BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, null);
             }
             else Host.Shutdown();
             Boot();

@@ -116,7 +116,7 @@ namespace Wonderland.Tests
             w.Host.Run(0.5f);
             Assert.Null(w.Host.Zdos.GetZDO(stack.m_uid));
             Assert.Equal(11, Count(chest, "Wood"));
-            // The toast clock is static while the stand-in's time restarts with each host: wait it out.
+            // Toasts go out at most once a second: wait for this one.
             Until(w.Host, () => alice.Pushes(PushEvent.VacuumMoved).Count > 0);
             LinkReader moved = alice.Pushes(PushEvent.VacuumMoved).Single();
             VacuumMovedEntry entry = VacuumMovedEntry.ReadList(moved).Single();
@@ -208,19 +208,26 @@ namespace Wonderland.Tests
             var alice = new AliceClient(w.Host, "Alice", new Vector3(20, 0, 10));
             alice.Pair();
             Chest(w.Host, new Vector3(10, 0, 10), ("Stone", 1));
+            // The spacing passes before the drop and the first nudge follows it with no frame between: a tick of
+            // the 2 s walk inside the wait would otherwise claim the stack before the nudge.
+            w.Host.Run(0.3f);
             ZDO own = w.Host.SpawnItem("Stone", new Vector3(13, 0, 10), 2, alice.Peer.m_uid);
             ZDO server = w.Host.SpawnItem("Stone", new Vector3(40, 0, 10), 2);
             ZDO distant = w.Host.SpawnItem("Stone", new Vector3(120, 0, 10), 2, alice.Peer.m_uid);
             int Nudge(params ZDOID[] ids)
             {
-                Status? st = Spaced(alice, Op.VacuumNudge, x => new VacuumNudgeReq { Ids = ids.Select(i => new ZdoRef(i.UserID, i.ID)).ToList() }.Write(x), out LinkReader r);
+                Status? st = alice.Request(Op.VacuumNudge, x => new VacuumNudgeReq { Ids = ids.Select(i => new ZdoRef(i.UserID, i.ID)).ToList() }.Write(x), out LinkReader r);
                 return st == Status.Ok ? VacuumNudgeReply.Read(r).Accepted : -(int)st;
             }
             Assert.Equal(1, Nudge(own.m_uid));
             Assert.Equal(StandInHost.ServerUid, own.GetOwner());   // the restart claimed it at once
+            w.Host.Run(0.3f);
             Assert.Equal(0, Nudge(own.m_uid));                     // the same stack within 2 s
+            w.Host.Run(0.3f);
             Assert.Equal(0, Nudge(server.m_uid, distant.m_uid));   // not the peer's; too far from it
+            w.Host.Run(0.3f);
             Assert.Equal(1, Nudge(new ZDOID(alice.Peer.m_uid, 999))); // not arrived yet: waits
+            w.Host.Run(0.3f);
             Assert.Equal(-(int)Status.BadRequest, Nudge());
         }
     }
