@@ -18,19 +18,22 @@ namespace UnityEngine
     }
 
     // Moves only with the host harness's frame loop; a new host in the same process carries on from where the
-    // last one stopped, so the mod's static timers never see the clock go back.
+    // last one stopped, so the mod's static timers never see the clock go back. Like the engine, the clock is
+    // summed in double and only read out as float, so frame times do not drift as the clock grows.
     public static class Time
     {
+        private static double _time;
+
         public static float deltaTime { get; internal set; }
-        public static float time { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
+        public static float time => (float)_time;
+        public static float realtimeSinceStartup => (float)_time;
         public static int frameCount { get; internal set; }
 
         internal static void Reset() { deltaTime = 0f; }
 
         internal static void Advance(float dt)
         {
-            deltaTime = dt; time += dt; realtimeSinceStartup += dt; frameCount++;
+            deltaTime = dt; _time += dt; frameCount++;
         }
     }
 }

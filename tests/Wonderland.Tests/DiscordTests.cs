@@ -51,7 +51,7 @@ namespace Wonderland.Tests
             using (var w = TestWorld.Start("[50 - Discord]", "DiscordWebhookUrl = " + gone))
             {
                 var clock = Stopwatch.StartNew();
-                while (!w.Host.Log.Any(l => l.Contains("Discord post failed")) && clock.Elapsed < TimeSpan.FromSeconds(5)) w.Host.Frame();
+                while (!w.Host.Log.Any(l => l.Contains("Discord post failed")) && clock.Elapsed < TimeSpan.FromSeconds(5)) Thread.Sleep(10);
                 Assert.Contains(w.Host.Log, l => l.Contains("[Warning:") && l.Contains("Discord post failed"));
                 Assert.Empty(w.Host.Errors);
             }
