@@ -50,6 +50,9 @@ namespace Wonderland.Subsystems.AlteTec
             else if (AlteTecStats.Loaded) AlteTecReportedExport.Write();
             if (!AlteTecBase.On) AlteTecBaseExport.Remove();
             else if (AlteTecStats.Loaded) AlteTecBaseExport.Write();
+            if (AlteTecStats.Loaded)
+                WonderlandDebug.LogInfo("[AlteTec] files written: " + AlteTecStats.Current.players.Count + " player(s), "
+                    + AlteTecReported.Count + " reporting, " + AlteTecBase.ContainersCounted + " container(s) in the last stock pass.");
         }
 
         public void Shutdown()
