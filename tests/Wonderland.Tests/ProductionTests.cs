@@ -93,12 +93,13 @@ namespace Wonderland.Tests
             Assert.Equal(smelterRef, StationStatus.Read(ann.Pushes(PushEvent.StationChanged).First()).Id);
             Assert.Empty(far.Pushes(PushEvent.StationChanged));
 
-            // The smelter burned its coal and smelted its ore (as the game does it): ore comes back, coal does not.
+            // The smelter burned its coal and smelted its ore (as the game does it): a fuel-burning station with
+            // its fuel off is off, so neither comes back.
             smelter.Set(ZDOVars.s_fuel, 0f);
             smelter.Set(ZDOVars.s_queued, 0);
             w.Host.Run(3f);
             Assert.Equal(0f, smelter.GetFloat(ZDOVars.s_fuel));
-            Assert.Equal(10, smelter.GetInt(ZDOVars.s_queued));
+            Assert.Equal(0, smelter.GetInt(ZDOVars.s_queued));
             Assert.Equal(10, Count(chest, "Coal"));
 
             Assert.Equal(Status.Ok, ann.Request(Op.SetStationsInArea, x => new SetStationsInAreaReq { Action = AreaAction.KilnsOff, Radius = 0f }.Write(x), out r));

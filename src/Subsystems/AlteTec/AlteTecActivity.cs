@@ -135,7 +135,7 @@ namespace Wonderland.Subsystems.AlteTec
         // ---- boss fights ----------------------------------------------------------------------
 
         // What the player-facing side calls each boss, and the prefab name of that boss.
-        private static readonly Dictionary<string, string> BossPrefabByName =
+        internal static readonly Dictionary<string, string> BossPrefabByName =
             new Dictionary<string, string> {
                 { "Eikthyr", "Eikthyr" }, { "The Elder", "gd_king" }, { "Bonemass", "Bonemass" },
                 { "Moder", "Dragon" }, { "Yagluth", "GoblinKing" }, { "The Queen", "SeekerQueen" },

@@ -62,7 +62,7 @@ namespace Wonderland.Subsystems.AlteTec
             else File.Move(tmp, path);
         }
 
-        /// <summary>The items the server moved for that source over the last 24 hours, hour by hour.</summary>
+        /// <summary>The items the server moved for that source over the last 24 hours, kept hour by hour.</summary>
         public static long Last24h(string source) => ItemLedger.Last24h(source);
 
         /// <summary>Counts a death the server saw on the player's character.</summary>

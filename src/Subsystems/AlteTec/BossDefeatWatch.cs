@@ -11,13 +11,6 @@ namespace Wonderland.Subsystems.AlteTec
     [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.SetGlobalKey))]
     public static class BossDefeatWatch
     {
-        // The name AlteTecActivity's table uses for each boss, by the boss's prefab name.
-        private static readonly Dictionary<string, string> DisplayNameByPrefab =
-            new Dictionary<string, string> {
-                { "Eikthyr", "Eikthyr" }, { "gd_king", "The Elder" }, { "Bonemass", "Bonemass" },
-                { "Dragon", "Moder" }, { "GoblinKing", "Yagluth" }, { "SeekerQueen", "The Queen" },
-                { "Fader", "Fader" },
-            };
         private static readonly Dictionary<string, string> DisplayNameByKey = new Dictionary<string, string>();
 
         /// <summary>Reads each boss prefab's defeat key once the scene's prefabs are there.</summary>
@@ -25,12 +18,13 @@ namespace Wonderland.Subsystems.AlteTec
         {
             DisplayNameByKey.Clear();
             if (ZNetScene.instance == null) return;
-            foreach (KeyValuePair<string, string> boss in DisplayNameByPrefab)
+            // AlteTecActivity's table gives each boss's prefab by the name it is known by.
+            foreach (KeyValuePair<string, string> boss in AlteTecActivity.BossPrefabByName)
             {
-                GameObject prefab = ZNetScene.instance.GetPrefab(boss.Key);
+                GameObject prefab = ZNetScene.instance.GetPrefab(boss.Value);
                 Character character = prefab != null ? prefab.GetComponent<Character>() : null;
                 if (character != null && !string.IsNullOrEmpty(character.m_defeatSetGlobalKey))
-                    DisplayNameByKey[character.m_defeatSetGlobalKey] = boss.Value;
+                    DisplayNameByKey[character.m_defeatSetGlobalKey] = boss.Key;
             }
         }
 

@@ -24,8 +24,8 @@ namespace Wonderland.Subsystems.ItemFlow
             {
                 int id = character.Zdo.GetInt(ZDOVars.s_emoteID);
                 seen[character.Peer.m_uid] = id;
-                _seen.TryGetValue(character.Peer.m_uid, out int last);
-                if (id != last && character.Zdo.GetString(ZDOVars.s_emote) == SortEmote)
+                // A peer seen for the first time only records its emote.
+                if (_seen.TryGetValue(character.Peer.m_uid, out int last) && id != last && character.Zdo.GetString(ZDOVars.s_emote) == SortEmote)
                     SortEngine.RequestAround(character.Position, character.Name);
             }
             _seen = seen;

@@ -157,7 +157,8 @@ namespace Wonderland.Subsystems.ItemFlow
             StationFlags flags = SupplySwitch.GetFlags(station.m_uid);
             bool fuelOn = type.Fuel != null && (flags & StationFlags.FuelOn) != 0;
             bool inputOn = type.Inputs.Count > 0 && (flags & StationFlags.OreOn) != 0;
-            if ((flags & StationFlags.Enabled) == 0 || (!fuelOn && !inputOn))
+            // As CompanionStations reports it: an Other-kind station with its fuel switched off is off.
+            if ((flags & StationFlags.Enabled) == 0 || (!fuelOn && !inputOn) || (type.Kind == StationKind.Other && (flags & StationFlags.FuelOn) == 0))
             {
                 Note(station, StationReason.Off);
                 return;

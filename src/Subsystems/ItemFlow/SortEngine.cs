@@ -50,9 +50,11 @@ namespace Wonderland.Subsystems.ItemFlow
                 int byName = string.CompareOrdinal(a.m_shared.m_name, b.m_shared.m_name);
                 return byName != 0 ? byName : b.m_quality.CompareTo(a.m_quality);
             });
-            // Adding them back in that order merges equal stacks and fills the slots row by row.
+            // Adding them back in that order merges equal stacks and fills the slots row by row; a chest
+            // whose items no longer all fit its grid is left as it was.
             inventory.RemoveAll();
-            foreach (ItemDrop.ItemData item in items) inventory.AddItem(item);
+            foreach (ItemDrop.ItemData item in items)
+                if (!inventory.AddItem(item)) return false;
             ZdoInventoryIO.Save(chest, inventory);
             return true;
         }

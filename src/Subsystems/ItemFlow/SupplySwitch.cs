@@ -78,8 +78,7 @@ namespace Wonderland.Subsystems.ItemFlow
                 }
             }
             _dirty = true;
-            try { Changed?.Invoke(station, result); }
-            catch (Exception ex) { WonderlandDebug.LogWarning("[SupplySwitch] a Changed subscriber threw: " + ex.Message); }
+            Changed?.Invoke(station, result);
             return true;
         }
 
@@ -181,7 +180,6 @@ namespace Wonderland.Subsystems.ItemFlow
             try
             {
                 string path = FilePath();
-                if (!File.Exists(path) && File.Exists(path + ".tmp")) path += ".tmp";   // a save interrupted before the rename
                 if (!File.Exists(path)) return;
                 foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
                 {

@@ -5,7 +5,7 @@ using Wonderland.Core.Data;
 namespace Wonderland.Subsystems.Security
 {
     /// <summary>Samples each character's position once a second and flags a jump farther than a character can
-    /// travel in that time.</summary>
+    /// travel in that time. A portal jump shows as one too: the line is for an operator to judge.</summary>
     public static class PositionWatch
     {
         private const float SampleSeconds = 1f;
