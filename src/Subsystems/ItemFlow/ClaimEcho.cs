@@ -13,7 +13,6 @@ namespace Wonderland.Subsystems.ItemFlow
     {
         /// <summary>How long a stowed claim waits for the former owner's late pickup.</summary>
         private const float EchoSeconds = 3f;
-        private const int MaxEntries = 4096;
 
         private struct Stowed { public long From; public ZDOID Chest; public string Item; public int Amount; public float At; }
         private static readonly Dictionary<ZDOID, Stowed> _stowed = new Dictionary<ZDOID, Stowed>();
@@ -21,8 +20,6 @@ namespace Wonderland.Subsystems.ItemFlow
         /// <summary>Records a claimed stack the vacuum moved into a chest.</summary>
         internal static void Note(ZDOID stack, long from, ZDOID chest, string item, int amount)
         {
-            if (_stowed.Count >= MaxEntries) Expire(Time.time);
-            if (_stowed.Count >= MaxEntries) return;
             _stowed[stack] = new Stowed { From = from, Chest = chest, Item = item, Amount = amount, At = Time.time };
         }
 

@@ -22,7 +22,6 @@ namespace Wonderland.Subsystems.ItemFlow
         private const int SectorsPerFrame = 32;
         /// <summary>Chests loaded per walk to learn what they hold; the rest wait for a later walk.</summary>
         private const int MaxLoadsPerWalk = 64;
-        private const int MaxCachedChests = 20000;
 
         private sealed class CachedChest { public uint Revision; public Dictionary<string, int> Counts; }
         private static readonly Dictionary<ZDOID, CachedChest> _cache = new Dictionary<ZDOID, CachedChest>();
@@ -149,7 +148,6 @@ namespace Wonderland.Subsystems.ItemFlow
         public static void RememberContainerNames(ZDO chest, Inventory inventory)
         {
             if (chest == null || inventory == null) return;
-            if (_cache.Count >= MaxCachedChests && !_cache.ContainsKey(chest.m_uid)) _cache.Clear();
             var counts = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (ItemDrop.ItemData item in inventory.GetAllItems())
             {
