@@ -7,12 +7,6 @@ using System.Text;
 
 namespace BepInEx.Configuration
 {
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public class ConfigFile
     {
         private readonly object _gate = new object();
@@ -30,10 +24,7 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public IReadOnlyList<ConfigEntryBase> Entries { get { lock (_gate) return _entries.ToArray(); } }
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         private static string Id(string section, string key) => section + "\n" + key;
 
@@ -79,7 +70,6 @@ namespace BepInEx.Configuration
                 }
                 finally { _loading = false; }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -98,8 +88,6 @@ namespace BepInEx.Configuration
                         if (e.Section != s) continue;
                         if (!string.IsNullOrEmpty(e.Description))
                             foreach (string d in e.Description.Split('\n')) sb.Append("# ").Append(d).Append('\n');
-                        sb.Append("# Setting type: ").Append(e.SettingType.Name).Append('\n');
-                        sb.Append("# Default value: ").Append(ConfigEntryBase.ToText(e.DefaultValueBoxed)).Append('\n');
                         sb.Append(e.Key).Append(" = ").Append(e.GetSerializedValue()).Append("\n\n");
                     }
                     foreach (var kv in _orphans)
@@ -116,7 +104,6 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             if (!_loading && SaveOnConfigSet) Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         }
     }
 
@@ -133,7 +120,6 @@ namespace BepInEx.Configuration
         public string Description { get; }
         public Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
-        public abstract object DefaultValueBoxed { get; }
 
         public string GetSerializedValue() => ToText(BoxedValue);
 
@@ -172,15 +158,11 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
             : base(file, section, key, typeof(T), description)
         {
-            DefaultValue = defaultValue;
             _value = defaultValue;
         }
 
-        public T DefaultValue { get; }
         internal void InitValue(T value) => _value = value;
-        public override object DefaultValueBoxed => DefaultValue;
 
-        public event EventHandler SettingChanged;
 
         public T Value
         {
@@ -189,7 +171,6 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }

@@ -12,8 +12,6 @@ namespace BepInEx.Logging
         private static readonly object Gate = new object();
         private static readonly List<string> _lines = new List<string>();
 
-        // Whether lines are echoed to Console.Out as well.
-        public static bool Echo = true;
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
@@ -28,15 +26,13 @@ namespace BepInEx.Logging
             lock (Gate)
             {
                 _lines.Add(line);
-                if (Echo) Console.Out.WriteLine(line);
+                Console.Out.WriteLine(line);
             }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -16,17 +16,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-    }
-
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -35,12 +27,10 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>()
                        ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute");
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         public ManualLogSource Logger { get; }
     }

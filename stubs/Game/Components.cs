@@ -6,7 +6,6 @@ public partial class Container : MonoBehaviour
 {
     public enum PrivacySetting { Private, Group, Public }
 
-    public string m_name = "Container";
     public int m_width = 3;
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
@@ -20,14 +19,12 @@ public class TerrainComp : MonoBehaviour { }
 
 public class PrivateArea : MonoBehaviour
 {
-    public string m_name = "Guardstone";
     public float m_radius = 10f;
     public bool m_enabledByDefault;
 }
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
     public float m_rangeBuild = 10f;
 }
 
@@ -36,28 +33,22 @@ public class Smelter : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from;
-        public ItemDrop m_to;
     }
 
-    public string m_name = "";
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;
-    public int m_fuelPerProduct = 1;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }
 
 public class Fireplace : MonoBehaviour
 {
-    public string m_name = "";
     public ItemDrop m_fuelItem;
     public float m_maxFuel = 10f;
 }
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
-    public bool m_boss;
     // The world-wide key set when this character is defeated (bosses), empty for none.
     public string m_defeatSetGlobalKey = "";
 }

@@ -13,5 +13,4 @@ public partial class ZoneSystem
         if (!string.IsNullOrEmpty(name)) m_globalKeys.Add(name);
     }
 
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
 }

@@ -10,7 +10,6 @@ public partial class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
         }
 
         public int m_stack = 1;

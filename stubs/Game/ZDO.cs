@@ -18,9 +18,7 @@ public partial class ZDO
     private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
     private readonly Dictionary<int, string> _strings = new Dictionary<int, string>();
     private readonly Dictionary<int, byte[]> _bytes = new Dictionary<int, byte[]>();
-    private readonly Dictionary<int, Vector3> _vecs = new Dictionary<int, Vector3>();
 
-    public ZDO() { }
     public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; _position = position; }
 
     public bool Persistent { get; set; }
@@ -31,7 +29,6 @@ public partial class ZDO
     public bool IsValid() => m_valid || m_man == null;
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) { if (m_prefab != prefab) { m_prefab = prefab; DataRevision++; } }
 
     public Vector3 GetPosition() => _position;
     public void SetPosition(Vector3 pos)
@@ -48,10 +45,8 @@ public partial class ZDO
         if (m_man != null && m_valid) m_man.OnMoved(this, old);
     }
 
-    public Vector2i GetSector() => ZDOMan.GetSector(_position);
 
     public long GetOwner() => _owner;
-    public bool HasOwner() => _owner != 0L;
     public bool IsOwner() => _owner != 0L && _owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid)
     {
@@ -67,30 +62,17 @@ public partial class ZDO
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
     public void Set(int hash, string value) { _strings[hash] = value ?? ""; DataRevision++; }
     public void Set(int hash, byte[] value) { _bytes[hash] = value; DataRevision++; }
-    public void Set(int hash, Vector3 value) { _vecs[hash] = value; DataRevision++; }
-    public void Set(string key, long value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, int value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, float value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, bool value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, string value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, byte[] value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, Vector3 value) => Set(key.GetStableHashCode(), value);
 
     // ---- getters ----
     public long GetLong(int hash, long defaultValue = 0L) => _longs.TryGetValue(hash, out var v) ? v : defaultValue;
     public long GetLong(string key, long defaultValue = 0L) => GetLong(key.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => _ints.TryGetValue(hash, out var v) ? v : defaultValue;
-    public int GetInt(string key, int defaultValue = 0) => GetInt(key.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => _floats.TryGetValue(hash, out var v) ? v : defaultValue;
-    public float GetFloat(string key, float defaultValue = 0f) => GetFloat(key.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => _ints.TryGetValue(hash, out var v) ? v != 0 : defaultValue;
-    public bool GetBool(string key, bool defaultValue = false) => GetBool(key.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => _strings.TryGetValue(hash, out var v) ? v : defaultValue;
     public string GetString(string key, string defaultValue = "") => GetString(key.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => _bytes.TryGetValue(hash, out var v) ? v : defaultValue;
-    public byte[] GetByteArray(string key, byte[] defaultValue = null) => GetByteArray(key.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => _vecs.TryGetValue(hash, out var v) ? v : defaultValue;
-    public Vector3 GetVec3(string key, Vector3 defaultValue) => GetVec3(key.GetStableHashCode(), defaultValue);
 
     // ---- wire form: prefab, position, owner, revisions, persistent, then every typed table ----
     public void Serialize(ZPackage pkg)
@@ -106,7 +88,6 @@ public partial class ZDO
         pkg.Write(_floats.Count); foreach (var kv in _floats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(_strings.Count); foreach (var kv in _strings) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(_bytes.Count); foreach (var kv in _bytes) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(_vecs.Count); foreach (var kv in _vecs) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
     }
 
     // Replaces everything; byte arrays come back as new instances.
@@ -124,7 +105,6 @@ public partial class ZDO
         _floats.Clear(); for (int i = pkg.ReadInt(); i > 0; i--) _floats[pkg.ReadInt()] = pkg.ReadSingle();
         _strings.Clear(); for (int i = pkg.ReadInt(); i > 0; i--) _strings[pkg.ReadInt()] = pkg.ReadString();
         _bytes.Clear(); for (int i = pkg.ReadInt(); i > 0; i--) _bytes[pkg.ReadInt()] = pkg.ReadByteArray();
-        _vecs.Clear(); for (int i = pkg.ReadInt(); i > 0; i--) _vecs[pkg.ReadInt()] = pkg.ReadVector3();
         if (!_position.Equals(pos)) MoveTo(pos);
     }
 

@@ -26,7 +26,6 @@ public partial class ZDOMan
     }
 
     public static long GetSessionID() => s_sessionID;
-    public int Count => _objects.Count;
 
     // Called by ZNet for each new connection.
     public void AddPeer(ZNetPeer peer) => peer.m_rpc.Register("ZDOData", (rpc, p) => RPC_ZDOData(rpc, p.ReadPackage()));
@@ -187,8 +186,8 @@ public partial class ZDOMan
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
         string tmp = path + ".new";
         File.WriteAllBytes(tmp, pkg.GetArray());
-        if (File.Exists(path)) File.Delete(path);
-        File.Move(tmp, path);
+        if (File.Exists(path)) File.Replace(tmp, path, null);
+        else File.Move(tmp, path);
     }
 
     public void Load(string path)

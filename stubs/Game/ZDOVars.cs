@@ -2,7 +2,6 @@
 public static class ZDOVars
 {
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_permitted = "permitted".GetStableHashCode();
@@ -15,7 +14,6 @@ public static class ZDOVars
     public static readonly int s_crafterName = "crafterName".GetStableHashCode();
     public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     // A station's queued input count; the queued items themselves are "item0", "item1", ... (prefab names).
     public static readonly int s_queued = "queued".GetStableHashCode();

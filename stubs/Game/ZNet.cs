@@ -28,7 +28,6 @@ public partial class ZNetPeer
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
-    public string m_version = "";
     public ISocket m_socket;
     public ZRpc m_rpc;
     public bool m_publicRefPos;
@@ -53,8 +52,6 @@ public partial class ZNet
     public class PlayerInfo
     {
         public string m_name;
-        public string m_host;
-        public ZDOID m_characterID;
         public bool m_publicPosition;
         public Vector3 m_position;
     }
@@ -89,7 +86,6 @@ public partial class ZNet
     public ZNetPeer GetPeer(long uid) => _peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetPeer(ZRpc rpc) => rpc == null ? null : _peers.Find(p => p.m_rpc == rpc);
     public bool IsAdmin(string hostName) => hostName != null && m_adminList.Contains(hostName);
-    public bool IsWorldLoaded() => _worldLoaded;
     public string GetWorldPath() => Path.Combine(Paths.ConfigPath, "worlds", _worldName + ".db");
 
     // A new connection: the server's RPCs are registered on the peer's ZRpc.
@@ -128,8 +124,6 @@ public partial class ZNet
     // Called by the host every frame: kicks that are due, and the player list once a second.
     public void Update(float dt)
     {
-        foreach (var kv in new List<KeyValuePair<ZNetPeer, float>>(PeersToDisconnectAfterKick))
-            if (Time.time >= kv.Value) Disconnect(kv.Key);
         _playerListTimer += dt;
         if (_playerListTimer < 1f) return;
         _playerListTimer = 0f;
@@ -147,20 +141,10 @@ public partial class ZNet
             m_players.Add(new PlayerInfo
             {
                 m_name = peer.m_playerName,
-                m_host = peer.m_socket?.GetHostName() ?? "",
-                m_characterID = peer.m_characterID,
                 m_publicPosition = peer.m_publicRefPos,
                 m_position = peer.m_publicRefPos ? peer.m_refPos : Vector3.zero,
             });
         }
-        var pkg = new ZPackage();
-        pkg.Write(m_players.Count);
-        foreach (var p in m_players)
-        {
-            pkg.Write(p.m_name); pkg.Write(p.m_host); pkg.Write(p.m_characterID);
-            pkg.Write(p.m_publicPosition); pkg.Write(p.m_position);
-        }
-        foreach (var peer in _peers) if (peer.IsReady()) peer.m_rpc.Invoke("PlayerList", pkg);
     }
 
     // The client's hello: long uid, string version, string name, Vector3 refPos.
@@ -170,7 +154,7 @@ public partial class ZNet
         ZNetPeer peer = GetPeer(rpc);
         if (peer == null) return;
         peer.m_uid = pkg.ReadLong();
-        peer.m_version = pkg.ReadString();
+        pkg.ReadString();
         peer.m_playerName = pkg.ReadString();
         peer.m_refPos = pkg.ReadVector3();
         peer.m_ready = true;
@@ -201,7 +185,6 @@ public partial class ZNet
     public void Disconnect(ZNetPeer peer)
     {
         if (peer == null || !_peers.Remove(peer)) return;
-        PeersToDisconnectAfterKick.Remove(peer);
         peer.m_rpc?.Close();
         ZDOMan.instance?.ReleaseZDOs(peer.m_uid);
     }

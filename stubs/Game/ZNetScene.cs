@@ -28,7 +28,6 @@ public partial class ZNetScene
 
     public GameObject GetPrefab(int hash) => Index().TryGetValue(hash, out var p) ? p : null;
     public GameObject GetPrefab(string name) => name == null ? null : GetPrefab(name.GetStableHashCode());
-    public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
 }
 
 public partial class ZoneSystem

@@ -17,16 +17,13 @@ public class ZPackage
         _size = _buf.Length;
     }
 
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64 ?? "")) { }
 
-    public int Size() => _size;
     public int GetPos() => _pos;
     public void SetPos(int pos)
     {
         if (pos < 0 || pos > _size) throw new ArgumentOutOfRangeException(nameof(pos));
         _pos = pos;
     }
-    public void Clear() { _size = 0; _pos = 0; }
 
     public byte[] GetArray()
     {
@@ -35,7 +32,6 @@ public class ZPackage
         return a;
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     // ---- writing (at the position, growing the buffer) ----
     private void Put(byte[] src, int offset, int count)
@@ -54,14 +50,11 @@ public class ZPackage
 
     public void Write(byte v) => Put(new[] { v }, 0, 1);
     public void Write(bool v) => Write(v ? (byte)1 : (byte)0);
-    public void Write(short v) => PutLE(BitConverter.GetBytes(v));
     public void Write(ushort v) => PutLE(BitConverter.GetBytes(v));
     public void Write(int v) => PutLE(BitConverter.GetBytes(v));
     public void Write(uint v) => PutLE(BitConverter.GetBytes(v));
     public void Write(long v) => PutLE(BitConverter.GetBytes(v));
-    public void Write(ulong v) => PutLE(BitConverter.GetBytes(v));
     public void Write(float v) => PutLE(BitConverter.GetBytes(v));
-    public void Write(double v) => PutLE(BitConverter.GetBytes(v));
 
     public void Write(string v)
     {
@@ -100,21 +93,18 @@ public class ZPackage
 
     public byte ReadByte() => _buf[Take(1)];
     public bool ReadBool() => ReadByte() != 0;
-    public short ReadShort() => BitConverter.ToInt16(TakeLE(2), 0);
     public ushort ReadUShort() => BitConverter.ToUInt16(TakeLE(2), 0);
     public int ReadInt() => BitConverter.ToInt32(TakeLE(4), 0);
     public uint ReadUInt() => BitConverter.ToUInt32(TakeLE(4), 0);
     public long ReadLong() => BitConverter.ToInt64(TakeLE(8), 0);
-    public ulong ReadULong() => BitConverter.ToUInt64(TakeLE(8), 0);
     public float ReadSingle() => BitConverter.ToSingle(TakeLE(4), 0);
-    public float ReadFloat() => ReadSingle();
-    public double ReadDouble() => BitConverter.ToDouble(TakeLE(8), 0);
 
     public byte[] ReadByteArray()
     {
         int n = ReadInt();
+        int at = Take(n);
         var b = new byte[n];
-        Buffer.BlockCopy(_buf, Take(n), b, 0, n);
+        Buffer.BlockCopy(_buf, at, b, 0, n);
         return b;
     }
 

@@ -43,8 +43,6 @@ public partial class ZRoutedRpc
     private readonly Dictionary<int, Action<long, ZPackage>> _handlers = new Dictionary<int, Action<long, ZPackage>>();
     private long _msgID;
 
-    // Routed RPCs aimed at a ZDO, which the stand-in has no object handlers for.
-    public readonly List<RoutedRPCData> ZdoTargeted = new List<RoutedRPCData>();
 
     public ZRoutedRpc(bool server)
     {
@@ -59,9 +57,7 @@ public partial class ZRoutedRpc
 
     // The handler gets the sender and the routed parameters package (positioned at 0).
     public void Register(string name, Action<long, ZPackage> handler) => _handlers[name.GetStableHashCode()] = handler;
-    public void Unregister(string name) => _handlers.Remove(name.GetStableHashCode());
 
-    public void InvokeRoutedRPC(string methodName, params object[] args) => InvokeRoutedRPC(Everybody, ZDOID.None, methodName, args);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] args) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, args);
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] args)
@@ -107,7 +103,7 @@ public partial class ZRoutedRpc
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleRoutedRPC(RoutedRPCData data)
     {
-        if (!data.m_targetZDO.IsNone()) { ZdoTargeted.Add(data); return; }
+        if (!data.m_targetZDO.IsNone()) return;
         if (!_handlers.TryGetValue(data.m_methodHash, out var handler)) return;
         data.m_parameters.SetPos(0);
         handler(data.m_senderPeerID, data.m_parameters);

@@ -10,7 +10,6 @@ public partial class ZRpc
     public sealed class Sent
     {
         public string Method;
-        public int MethodHash;
         public ZPackage Parameters;
     }
 
@@ -23,13 +22,11 @@ public partial class ZRpc
     // What the server sent to the client, in order.
     public readonly List<Sent> Outbox = new List<Sent>();
 
-    public ISocket GetSocket() => m_socket;
     public bool IsConnected() => _connected && (m_socket == null || m_socket.IsConnected());
     public void Close() { _connected = false; m_socket?.Close(); }
 
     // The handler receives the parameters package (ZRpc.Serialize's output) positioned at 0.
     public void Register(string method, Action<ZRpc, ZPackage> handler) => _handlers[method.GetStableHashCode()] = handler;
-    public void Unregister(string method) => _handlers.Remove(method.GetStableHashCode());
 
     // A package arriving from the client: int method hash, then the nested parameters package.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -48,7 +45,7 @@ public partial class ZRpc
         var p = new ZPackage();
         Serialize(parameters, ref p);
         p.SetPos(0);
-        lock (Outbox) Outbox.Add(new Sent { Method = method, MethodHash = method.GetStableHashCode(), Parameters = p });
+        lock (Outbox) Outbox.Add(new Sent { Method = method, Parameters = p });
     }
 
     // The wire form a client sends: int method hash, then the serialized parameters as a nested package.
@@ -73,12 +70,9 @@ public partial class ZRpc
                 case int v: pkg.Write(v); break;
                 case uint v: pkg.Write(v); break;
                 case long v: pkg.Write(v); break;
-                case ulong v: pkg.Write(v); break;
                 case float v: pkg.Write(v); break;
-                case double v: pkg.Write(v); break;
                 case bool v: pkg.Write(v); break;
                 case byte v: pkg.Write(v); break;
-                case short v: pkg.Write(v); break;
                 case ushort v: pkg.Write(v); break;
                 case string v: pkg.Write(v); break;
                 case byte[] v: pkg.Write(v); break;
@@ -90,26 +84,5 @@ public partial class ZRpc
                 default: throw new NotSupportedException("ZRpc cannot serialize " + o.GetType().Name);
             }
         }
-    }
-
-    public static object Deserialize(ZPackage pkg, Type type)
-    {
-        if (type == typeof(int)) return pkg.ReadInt();
-        if (type == typeof(uint)) return pkg.ReadUInt();
-        if (type == typeof(long)) return pkg.ReadLong();
-        if (type == typeof(ulong)) return pkg.ReadULong();
-        if (type == typeof(float)) return pkg.ReadSingle();
-        if (type == typeof(double)) return pkg.ReadDouble();
-        if (type == typeof(bool)) return pkg.ReadBool();
-        if (type == typeof(byte)) return pkg.ReadByte();
-        if (type == typeof(short)) return pkg.ReadShort();
-        if (type == typeof(ushort)) return pkg.ReadUShort();
-        if (type == typeof(string)) return pkg.ReadString();
-        if (type == typeof(byte[])) return pkg.ReadByteArray();
-        if (type == typeof(ZDOID)) return pkg.ReadZDOID();
-        if (type == typeof(Vector3)) return pkg.ReadVector3();
-        if (type == typeof(ZPackage)) return pkg.ReadPackage();
-        if (type == typeof(List<string>)) { var l = new List<string>(); for (int n = pkg.ReadInt(); n > 0; n--) l.Add(pkg.ReadString()); return l; }
-        throw new NotSupportedException("ZRpc cannot deserialize " + type.Name);
     }
 }

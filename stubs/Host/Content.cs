@@ -14,11 +14,11 @@ namespace StandIn
             var all = new List<GameObject>();
             var items = new Dictionary<string, ItemDrop>();
 
-            ItemDrop Item(string name, string shared, int maxStack, float weight = 1f)
+            ItemDrop Item(string name, string shared, int maxStack)
             {
                 var go = new GameObject(name);
                 var drop = go.AddComponent<ItemDrop>();
-                drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = shared, m_maxStackSize = maxStack, m_weight = weight };
+                drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = shared, m_maxStackSize = maxStack };
                 drop.m_itemData.m_dropPrefab = go;
                 all.Add(go);
                 return items[name] = drop;
@@ -28,7 +28,7 @@ namespace StandIn
             {
                 var go = new GameObject(name);
                 var c = go.AddComponent<Container>();
-                c.m_name = label; c.m_width = w; c.m_height = h; c.m_privacy = privacy; c.m_checkGuardStone = piece;
+                c.m_width = w; c.m_height = h; c.m_privacy = privacy; c.m_checkGuardStone = piece;
                 if (piece) go.AddComponent<Piece>().m_name = label;
                 all.Add(go);
                 return go;
@@ -42,9 +42,9 @@ namespace StandIn
             Item("TinOre", "$item_tinore", 50);
             Item("Tin", "$item_tin", 50);
             Item("Resin", "$item_resin", 50);
-            Item("Raspberry", "$item_raspberries", 50, 0.1f);
-            Item("Mushroom", "$item_mushroom", 50, 0.1f);
-            Item("SwordBronze", "$item_sword_bronze", 1, 2f);
+            Item("Raspberry", "$item_raspberries", 50);
+            Item("Mushroom", "$item_mushroom", 50);
+            Item("SwordBronze", "$item_sword_bronze", 1);
 
             Chest("piece_chest_wood", "$piece_chestwood", 5, 2, Container.PrivacySetting.Public);
             Chest("piece_chest", "$piece_chest", 6, 4, Container.PrivacySetting.Public);
@@ -60,7 +60,7 @@ namespace StandIn
 
             var bench = new GameObject("piece_workbench");
             var station = bench.AddComponent<CraftingStation>();
-            station.m_name = "$piece_workbench"; station.m_rangeBuild = 20f;
+            station.m_rangeBuild = 20f;
             bench.AddComponent<Piece>().m_name = "$piece_workbench";
             all.Add(bench);
 
@@ -68,8 +68,8 @@ namespace StandIn
             {
                 var go = new GameObject(name);
                 var s = go.AddComponent<Smelter>();
-                s.m_name = label; s.m_fuelItem = fuel; s.m_maxOre = maxOre; s.m_maxFuel = maxFuel; s.m_fuelPerProduct = fuel != null ? 2 : 0;
-                foreach (var (from, to) in conv) s.m_conversion.Add(new Smelter.ItemConversion { m_from = items[from], m_to = items[to] });
+                s.m_fuelItem = fuel; s.m_maxOre = maxOre; s.m_maxFuel = maxFuel;
+                foreach (var (from, to) in conv) s.m_conversion.Add(new Smelter.ItemConversion { m_from = items[from] });
                 go.AddComponent<Piece>().m_name = label;
                 all.Add(go);
                 return s;
@@ -79,7 +79,7 @@ namespace StandIn
 
             var fire = new GameObject("fire_pit");
             var fp = fire.AddComponent<Fireplace>();
-            fp.m_name = "$piece_firepit"; fp.m_fuelItem = items["Wood"]; fp.m_maxFuel = 10f;
+            fp.m_fuelItem = items["Wood"]; fp.m_maxFuel = 10f;
             fire.AddComponent<Piece>().m_name = "$piece_firepit";
             all.Add(fire);
 
@@ -98,15 +98,13 @@ namespace StandIn
             all.Add(tc);
 
             var player = new GameObject("Player");
-            player.AddComponent<Character>().m_name = "Human";
+            player.AddComponent<Character>();
             all.Add(player);
 
             foreach (string boss in Bosses)
             {
                 var go = new GameObject(boss);
                 var c = go.AddComponent<Character>();
-                c.m_name = "$enemy_" + boss.ToLowerInvariant().Replace("_", "");
-                c.m_boss = true;
                 c.m_defeatSetGlobalKey = "defeated_" + boss.ToLowerInvariant().Replace("_", "");
                 all.Add(go);
             }

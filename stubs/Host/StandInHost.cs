@@ -24,16 +24,12 @@ namespace StandIn
         public string ConfigRoot { get; }
         public string WorldName { get; }
         public BaseUnityPlugin Plugin { get; private set; }
-        public GameObject PluginObject { get; private set; }
         // Exceptions thrown by the plugin's Update (logged and swallowed, as Unity does).
         public List<Exception> Errors { get; } = new List<Exception>();
 
         public ZNet Net => ZNet.instance;
         public ZDOMan Zdos => ZDOMan.instance;
-        public ZNetScene Scene => ZNetScene.instance;
-        public ZRoutedRpc Routed => ZRoutedRpc.instance;
         public IReadOnlyList<string> Log => ManualLogSource.Lines;
-        public string WorldPath => Path.Combine(ConfigRoot, "worlds", WorldName + ".db");
 
         public StandInHost(string configRoot, string worldName = "Wonderland")
         {
@@ -60,11 +56,11 @@ namespace StandIn
         // ---- plugin lifecycle, as BepInEx and Unity drive it ----
         public T LoadPlugin<T>() where T : BaseUnityPlugin
         {
-            PluginObject = new GameObject("BepInEx_Manager");
+            var pluginObject = new GameObject("BepInEx_Manager");
             T plugin;
             try { plugin = (T)Activator.CreateInstance(typeof(T), nonPublic: true); }
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-            PluginObject.AddComponent(plugin);
+            pluginObject.AddComponent(plugin);
             Plugin = plugin;
             Call("Awake", rethrow: true);
             return plugin;
@@ -169,7 +165,7 @@ namespace StandIn
         public ZNetPeer Connect(string name, Vector3 position, string platform = "PC", long uid = 0L, string hostName = null)
         {
             if (uid == 0L) uid = ++_nextPeerUid;
-            var peer = new ZNetPeer(new StandInSocket(hostName ?? "Steam_" + (76561197960265728L + uid)));
+            var peer = new ZNetPeer(new StandInSocket(hostName ?? "host_" + uid));
             ZNet.instance.OnNewConnection(peer);
 
             var info = new ZPackage();

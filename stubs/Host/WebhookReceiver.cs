@@ -22,7 +22,7 @@ namespace StandIn
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Url = "http://127.0.0.1:" + port + "/api/webhooks/stand-in/";
+            Url = "http://127.0.0.1:" + port + "/hook/";
             _listener.Prefixes.Add(Url);
             _listener.Start();
             _listener.BeginGetContext(OnRequest, null);

@@ -14,10 +14,8 @@ namespace UnityEngine
     {
         private readonly List<Component> _components = new List<Component>();
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; }
 
-        public IReadOnlyList<Component> Components => _components;
 
         public T GetComponent<T>()
         {
@@ -26,8 +24,6 @@ namespace UnityEngine
             return default;
         }
 
-        // No hierarchy in the stand-in: children are the object itself.
-        public T GetComponentInChildren<T>() => GetComponent<T>();
 
         public T AddComponent<T>() where T : Component, new() => AddComponent(new T());
 
@@ -43,7 +39,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-        public T GetComponent<T>() => gameObject != null ? gameObject.GetComponent<T>() : default;
     }
 
     public class Behaviour : Component
