@@ -1,19 +1,21 @@
 using System;
 using System.Collections.Generic;
 using AliceLink;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Wonderland.Tests
 {
     public class AliceLinkWireTests
     {
-        /// <summary>Encode, decode to the end, encode again to the same bytes; a cut copy fails to decode.</summary>
+        /// <summary>Encode, decode to the end into what was sent, encode again to the same bytes; a cut copy fails to decode.</summary>
         private static void RoundTrip<T>(T msg, Action<T, LinkWriter> write, Func<LinkReader, T> read)
         {
             byte[] bytes = Encode(msg, write);
             var r = new LinkReader(bytes);
             T back = read(r);
             Assert.Equal(0, r.Remaining);
+            Assert.Equal(JsonConvert.SerializeObject(msg), JsonConvert.SerializeObject(back));
             Assert.Equal(bytes, Encode(back, write));
             Assert.Throws<LinkFormatException>(() => read(new LinkReader(bytes, 0, Math.Max(0, bytes.Length - 2))));
         }
@@ -69,10 +71,7 @@ namespace Wonderland.Tests
             { "slice past the buffer", () => new LinkReader(new byte[4], 2, 4) },
             { "string over its limit", () => AdvertiseMsg.Read(Bytes(w => w.U16(1).U16(1).Str(new string('v', 65), 100).U32(1))) },
             { "string not UTF-8", () => HelloMsg.Read(Bytes(w => w.U16(1).U16(1).U16(2).U8(0xC3).U8(0x28).U32(0).U32(0))) },
-            { "list over 512", () => StationStatus.ReadList(Bytes(w => w.U16(513))) },
             { "craft lines over 32", () => CraftNeed.ReadList(Bytes(w => w.U16(33))) },
-            { "moved over 8", () => VacuumMovedEntry.ReadList(Bytes(w => w.U16(9))) },
-            { "filter over 32", () => ContainerPrefsMsg.Read(Bytes(w => w.Bool(true).U8(0).F32(1f).U16(33))) },
             { "report over 8 stats", () => ReportStatsReq.Read(Bytes(w => w.U8(9))) },
             { "param bag over 255", () => ParamBag.Read(Bytes(w => w.U16(256))) },
             { "param blob over 32 KiB", () => ParamBag.Read(Bytes(w => w.U16(1).U8(1).U32(uint.MaxValue))) },

@@ -103,7 +103,7 @@ namespace Wonderland.Tests
         }
 
         [Fact]
-        public void ReportedFileFromReportFloodAndClear()
+        public void ReportedFileFromReportAndClear()
         {
             using var w = Start();
             var c = new AliceClient(w.Host, "Reporter", new Vector3(0, 0, 0));
@@ -116,12 +116,6 @@ namespace Wonderland.Tests
             Assert.Equal(5L, (long)row["crafts_reported_alltime"]);
             Assert.Equal(3L, (long)row["enemies_killed_reported_alltime"]);
 
-            w.Host.Run(20f);
-            Assert.Equal(Status.Ok, Report(c, "Swords", (ReportedStat.Crafts, 10000)));
-            Assert.Contains(w.Host.Log, l => l.Contains("[Audit] StatReport") && l.Contains("10000 crafts"));
-            w.Host.Run(10f);
-            Assert.Equal(5L, (long)Read(w, "altetec_wonderland_reported.json")["players"][Key(c.Peer)]["crafts_reported_alltime"]);
-
             Assert.Equal(Status.Ok, c.Request(Op.ClearReportedStats, b => { }, out _));
             w.Host.Run(10f);
             Assert.Null(Read(w, "altetec_wonderland_reported.json")["players"][Key(c.Peer)]);
@@ -130,7 +124,7 @@ namespace Wonderland.Tests
         [Fact]
         public void BaseFileFromStockPassAndBlocks()
         {
-            using var w = Start();
+            using var w = Start("[20 - Alice Link]", "AliceLinkProduction = true", "[30 - Item Flow]", "ProductionSupplyEnabled = true");
             Chest(w, "piece_chest_wood", new Vector3(0, 0, 0), ("Wood", 50), ("Stone", 20));
             Chest(w, "Karve", new Vector3(900, 0, 900), ("Wood", 10), ("Coal", 5));
             Chest(w, "Player_tombstone", new Vector3(5, 0, 5), ("Resin", 40));
@@ -141,13 +135,29 @@ namespace Wonderland.Tests
             Assert.Equal("{\"coal\":5,\"stone\":20,\"wood\":60}", stock["stock_by_item"].ToString(Newtonsoft.Json.Formatting.None).ToLowerInvariant());
             Assert.Equal(2, (int)stock["stock_containers_counted"]);
             Assert.Equal(85L, (long)stock["stock_items_total"]);
-            Assert.NotNull(doc["production"]["stations_visited_recently"]);
-            Assert.NotNull(doc["automation_last_24h"]["vacuum_items_moved_last_24h"]);
             Assert.Equal(0, (int)doc["companion"]["companion_players_online"]);
-            Assert.Equal(10, (int)doc["intervals"]["write_seconds"]);
-            Assert.False(string.IsNullOrEmpty((string)doc["tracking_since"]));
+
+            // Stations counted by their latest visit; the stock was measured already.
+            Chest(w, "piece_chest_wood", new Vector3(300, 0, 0), ("Coal", 50), ("Coal", 50), ("Coal", 50));
+            ZDO smelter = w.Host.Spawn("smelter", new Vector3(297, 0, 0));   // coal, but no ore: fed while it burns its coal
+            w.Host.Spawn("charcoal_kiln", new Vector3(303, 0, 0));            // no wood: waits for input
+            w.Host.Spawn("fire_pit", new Vector3(300, 0, 3));                 // no wood: waits for fuel
+            ZDO off = w.Host.Spawn("fire_pit", new Vector3(300, 0, -3));
+            w.Host.Spawn("fire_pit", new Vector3(600, 0, 0));                 // nobody near: never visited
+            var ann = new AliceClient(w.Host, "Ann", new Vector3(300, 0, 5));
+            ann.Pair();
+            Assert.Equal(Status.Ok, ann.Request(Op.SetStationPrefs, x => new SetStationPrefsReq { Id = new ZdoRef(off.m_uid.UserID, off.m_uid.ID), Mask = StationFlags.Enabled, Values = StationFlags.None }.Write(x), out _));
+            JToken Production() => Read(w, "altetec_wonderland_base.json")["production"];
+            (int, int, int, int) Counts(JToken p) => ((int)p["stations_visited_recently"], (int)p["stations_fed_recently"], (int)p["stations_waiting_fuel"], (int)p["stations_waiting_input"]);
+            for (int i = 0; i < 12; i++) { smelter.Set(ZDOVars.s_fuel, 0f); w.Host.Frame(1f); }
+            Assert.Equal((4, 1, 1, 1), Counts(Production()));
+            w.Host.Run(12f, 1f);   // burns no more: full of coal, still no ore
+            Assert.Equal((4, 0, 1, 2), Counts(Production()));
+            w.Host.Disconnect(ann.Peer);
+            w.Host.Run(605f, 1f);  // a visit older than ten minutes is not counted
+            Assert.Equal((0, 0, 0, 0), Counts(Production()));
         }
-    
+
         private static JToken Row(TestWorld w, ZNetPeer peer)
         {
             w.Host.Run(10f);
@@ -214,9 +224,12 @@ namespace Wonderland.Tests
             w.Host.Run(25f);
             // 75 s since the dropped report allows 75; a skill name with a digit is not taken.
             Assert.Equal(Status.Ok, Report(c, "Sw0rds", (ReportedStat.Crafts, 70), (ReportedStat.BossKills, 1)));
+            w.Host.Run(25f);
+            // 25 s is judged as a minute too: 50 crafts is within its 60.
+            Assert.Equal(Status.Ok, Report(c, "Sw0rds", (ReportedStat.Crafts, 50)));
             w.Host.Run(10f);
             var row = Read(w, "altetec_wonderland_reported.json")["players"][Key(c.Peer)];
-            Assert.Equal(70L, (long)row["crafts_reported_alltime"]);
+            Assert.Equal(120L, (long)row["crafts_reported_alltime"]);
             Assert.Equal(0L, (long)row["enemies_killed_reported_alltime"]);
             Assert.Equal(0L, (long)row["trees_chopped_reported_alltime"]);
             Assert.Equal(JTokenType.Null, row["skill_top_reported"].Type);

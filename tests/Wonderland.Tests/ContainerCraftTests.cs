@@ -104,6 +104,16 @@ namespace Wonderland.Tests
             Assert.Equal(Status.Stale, Open(a, near));
             Assert.Equal(Status.OutOfRange, Open(a, far));
             Assert.Equal(Status.Denied, Open(a, theirs));
+
+            // A chest a connected player owns is handed over unless that player's game simulates it.
+            ZNetPeer bob = w.Host.Connect("Bob", Here + new Vector3(1000f, 0f, 0f));
+            ZDO bobs = w.Host.Spawn("piece_chest_wood", Here + new Vector3(-3f, 0f, 0f));
+            bobs.SetOwner(bob.m_uid);
+            Assert.Equal(Status.Ok, Open(a, bobs));
+            w.Host.MoveCharacter(bob, Here);
+            bobs = w.Host.Spawn("piece_chest_wood", Here + new Vector3(-4f, 0f, 0f));
+            bobs.SetOwner(bob.m_uid);
+            Assert.Equal(Status.Stale, Open(a, bobs));
             Assert.Empty(w.Host.Errors);
         }
 

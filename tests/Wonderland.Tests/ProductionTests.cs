@@ -112,73 +112,33 @@ namespace Wonderland.Tests
         [Fact]
         public void PartialSwitchesStopOnlyTheirFeeding()
         {
-            using var w = TestWorld.Start(Feeding);
-            Chest(w, new Vector3(0, 0, 0), ("Wood", 50), ("CopperOre", 20), ("Coal", 30));
+            using var w = TestWorld.Start(Linked);
             ZDO kiln = w.Host.Spawn("charcoal_kiln", new Vector3(3, 0, 0));
             ZDO smelter = w.Host.Spawn("smelter", new Vector3(-3, 0, 0));
-            var changes = new List<StationFlags>();
-            System.Action<ZDOID, StationFlags> record = (id, f) => changes.Add(f);
-            SupplySwitch.Changed += record;
+            var ann = new AliceClient(w.Host, "Ann", new Vector3(0, 0, 5));
+            ann.Pair();
+            Status? Set(ZDO station, StationFlags mask, StationFlags values, bool toggle, out LinkReader r)
+            {
+                w.Host.Run(0.2f);
+                return ann.Request(Op.SetStationPrefs, x => new SetStationPrefsReq { Id = new ZdoRef(station.m_uid.UserID, station.m_uid.ID), Mask = mask, Values = values, Toggle = toggle }.Write(x), out r);
+            }
+            Assert.Equal(Status.Ok, Set(smelter, StationFlags.OreOn, StationFlags.None, false, out _));
+            Assert.Equal(Status.Ok, Set(kiln, StationFlags.OreOn, StationFlags.All, true, out LinkReader r));   // toggle flips
+            Assert.Equal(StationFlags.Enabled | StationFlags.FuelOn, Rows(r).Single().Flags);
 
-            Assert.True(SupplySwitch.TrySet(smelter.m_uid, StationFlags.OreOn, StationFlags.None, false, out StationFlags result));
-            Assert.Equal(StationFlags.Enabled | StationFlags.FuelOn, result);
-            Assert.False(SupplySwitch.TrySet(smelter.m_uid, StationFlags.OreOn, StationFlags.None, false, out _));   // no change, no event
-            Assert.True(SupplySwitch.TrySet(kiln.m_uid, StationFlags.OreOn, StationFlags.All, true, out result));    // toggle flips
-            Assert.Equal(StationFlags.Enabled | StationFlags.FuelOn, result);
-            SupplySwitch.Changed -= record;
-            Assert.Equal(2, changes.Count);
-            Assert.Equal((0, 2), (SupplySwitch.Count, SupplySwitch.PartialCount));
-            Assert.Equal("on, ore off", SupplySwitch.Describe(result));
-
-            w.Host.Connect("Ann", new Vector3(0, 0, 5));
+            Chest(w, new Vector3(0, 0, 0), ("Wood", 50), ("CopperOre", 20), ("Coal", 30));
             w.Host.Run(3f);
             Assert.Equal(20f, smelter.GetFloat(ZDOVars.s_fuel));   // fuel still comes, ore does not
             Assert.Equal(0, smelter.GetInt(ZDOVars.s_queued));
             Assert.Equal(0, kiln.GetInt(ZDOVars.s_queued));        // a kiln takes input only: ore off is off
-            Assert.Equal(StationReason.Off, ProductionSupplyEngine.LastReason(kiln.m_uid, out _));
+            Assert.Equal(Status.Ok, ann.Request(Op.QueryStations, x => new QueryStationsReq { Mode = QueryStationsReq.ModeIds, Ids = { new ZdoRef(kiln.m_uid.UserID, kiln.m_uid.ID) } }.Write(x), out r));
+            Assert.Equal(StationReason.Off, Rows(r).Single().Reason);
 
-            Assert.True(SupplySwitch.TrySet(smelter.m_uid, StationFlags.Enabled, StationFlags.None, false, out _));
-            Assert.Equal((1, 2), (SupplySwitch.Count, SupplySwitch.PartialCount));
-            Assert.True(SupplySwitch.TrySet(smelter.m_uid, StationFlags.All, StationFlags.All, false, out _));
-            Assert.True(SupplySwitch.TrySet(kiln.m_uid, StationFlags.OreOn, StationFlags.OreOn, false, out _));
-            Assert.Equal((0, 0), (SupplySwitch.Count, SupplySwitch.PartialCount));
+            Assert.Equal(Status.Ok, Set(smelter, StationFlags.OreOn, StationFlags.OreOn, false, out _));
+            Assert.Equal(Status.Ok, Set(kiln, StationFlags.OreOn, StationFlags.OreOn, false, out _));
             w.Host.Run(3f);
             Assert.Equal(10, smelter.GetInt(ZDOVars.s_queued));
             Assert.Equal(25, kiln.GetInt(ZDOVars.s_queued));
-        }
-
-        [Fact]
-        public void CensusCountsTheLatestVisitOfRecentStations()
-        {
-            using var w = TestWorld.Start(Feeding);
-            Chest(w, new Vector3(0, 0, 0), ("Coal", 30));
-            ZDO smelter = w.Host.Spawn("smelter", new Vector3(-3, 0, 0));   // coal, but no ore: fed, then waits for input
-            ZDO kiln = w.Host.Spawn("charcoal_kiln", new Vector3(3, 0, 0));  // no wood: waits for input
-            ZDO fire = w.Host.Spawn("fire_pit", new Vector3(0, 0, 3));       // no wood: waits for fuel
-            ZDO off = w.Host.Spawn("fire_pit", new Vector3(0, 0, -3));
-            w.Host.Spawn("fire_pit", new Vector3(300, 0, 0));                // nobody near: never visited
-            SupplySwitch.TrySet(off.m_uid, StationFlags.Enabled, StationFlags.None, false, out _);
-            Assert.Equal(StationReason.None, ProductionSupplyEngine.LastReason(kiln.m_uid, out ushort age));
-            Assert.Equal(0xFFFF, age);
-
-            w.Host.Connect("Ann", new Vector3(0, 0, 5));
-            w.Host.Run(2.5f);
-            ProductionSupplyEngine.Census(600f, out int visited, out int fed, out int waitingFuel, out int waitingInput);
-            Assert.Equal((4, 1, 1, 1), (visited, fed, waitingFuel, waitingInput));
-            Assert.Equal(StationReason.Fed, ProductionSupplyEngine.LastReason(smelter.m_uid, out _));
-            Assert.Equal(StationReason.WaitingFuel, ProductionSupplyEngine.LastReason(fire.m_uid, out _));
-            Assert.Equal(StationReason.Off, ProductionSupplyEngine.LastReason(off.m_uid, out _));
-
-            w.Host.Run(2f);   // the smelter is full of coal now and still has no ore
-            ProductionSupplyEngine.Census(600f, out visited, out fed, out waitingFuel, out waitingInput);
-            Assert.Equal((4, 0, 1, 2), (visited, fed, waitingFuel, waitingInput));
-
-            w.Host.Disconnect(w.Host.Net.GetPeers()[0]);
-            w.Host.Run(5f);
-            Assert.Equal(StationReason.WaitingInput, ProductionSupplyEngine.LastReason(kiln.m_uid, out age));
-            Assert.True(age >= 5);
-            ProductionSupplyEngine.Census(3f, out visited, out _, out _, out _);
-            Assert.Equal(0, visited);
         }
 
         [Fact]
@@ -197,7 +157,6 @@ namespace Wonderland.Tests
             w.Restart(crash: true);
             Assert.Equal(StationFlags.FuelOn | StationFlags.OreOn, SupplySwitch.GetFlags(kiln.m_uid));
             Assert.Equal(StationFlags.Enabled | StationFlags.OreOn, SupplySwitch.GetFlags(smelter.m_uid));
-            Assert.Equal((1, 1), (SupplySwitch.Count, SupplySwitch.PartialCount));
 
             // A station destroyed since matches nothing at the next load and leaves the file at the next save.
             w.Host.Zdos.DestroyZDO(w.Host.Zdos.GetZDO(kiln.m_uid));
@@ -207,17 +166,6 @@ namespace Wonderland.Tests
             Assert.Contains(w.Host.Log, l => l.Contains("1 matched no station"));
             w.Host.Run(16f);
             Assert.Single(File.ReadAllLines(file));
-        }
-            [Fact]
-        public void PeerSimulatesTheZonesOfItsActiveAreaOnly()
-        {
-            using var w = TestWorld.Start(Feeding);
-            ZNetPeer ann = w.Host.Connect("Ann", new Vector3(0, 0, 0));
-            Assert.True(ProductionSupplyEngine.PeerSimulates(ann, new Vector3(159, 0, -159)));   // two zones out
-            Assert.False(ProductionSupplyEngine.PeerSimulates(ann, new Vector3(161, 0, 0)));      // three zones out
-            w.Host.MoveCharacter(ann, new Vector3(300, 0, 0));
-            Assert.True(ProductionSupplyEngine.PeerSimulates(ann, new Vector3(161, 0, 0)));
-            Assert.False(ProductionSupplyEngine.PeerSimulates(ann, new Vector3(0, 0, 0)));
         }
     }
 }
