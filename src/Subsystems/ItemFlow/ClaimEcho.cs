@@ -53,14 +53,7 @@ namespace Wonderland.Subsystems.ItemFlow
         private static void GiveBack(ZDOID stack, Stowed s)
         {
             ZDO chest = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(s.Chest) : null;
-            GameObject prefab = chest != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(chest.GetPrefab()) : null;
-            Container template = Wonderland.Core.Data.ContainerRegistry.ResolveTemplate(prefab);
-            Inventory inv = null;
-            if (template != null && !ZdoInventoryIO.IsBusy(chest))
-            {
-                (int w, int h) = ContainerRows.GetGridSize(prefab, template);
-                inv = ZdoInventoryIO.Load(chest, w, h);
-            }
+            Inventory inv = chest != null ? PlayerChests.Load(chest) : null;
             if (inv == null)
             {
                 WonderlandDebug.LogWarning("[Vacuum] peer " + s.From + " picked up " + stack + " after it went into chest " + s.Chest + ", which cannot be written now: " + s.Amount + " " + s.Item + " exist twice.");

@@ -176,7 +176,7 @@ namespace Wonderland.Subsystems.ItemFlow
                 foreach (ZDO chest in near)
                 {
                     if (fuelGiven >= needFuel && inputGiven >= needInput) break;
-                    Inventory inventory = LoadChest(chest);
+                    Inventory inventory = PlayerChests.Load(chest);
                     if (inventory == null) continue;
                     int taken = 0;
                     if (fuelGiven < needFuel)
@@ -213,17 +213,6 @@ namespace Wonderland.Subsystems.ItemFlow
             else if (needFuel > 0) Note(station, StationReason.WaitingFuel);
             else if (needInput > 0) Note(station, StationReason.WaitingInput);
             else Note(station, StationReason.None);
-        }
-
-        /// <summary>The items of a player-built chest the server may write now, or null.</summary>
-        private static Inventory LoadChest(ZDO chest)
-        {
-            if (!ContainerRegistry.IsContainerPrefab(chest.GetPrefab()) || ZdoInventoryIO.IsBusy(chest)) return null;
-            GameObject prefab = ZNetScene.instance?.GetPrefab(chest.GetPrefab());
-            Container template = ContainerRegistry.ResolveTemplate(prefab);
-            if (template == null || !ContainerRows.IsPlayerBuilt(prefab)) return null;
-            (int width, int height) = ContainerRows.GetGridSize(prefab, template);
-            return ZdoInventoryIO.Load(chest, width, height);
         }
 
         private static void Note(ZDO station, StationReason reason) =>

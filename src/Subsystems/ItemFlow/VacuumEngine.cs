@@ -270,19 +270,10 @@ namespace Wonderland.Subsystems.ItemFlow
             if (c != null) return c.Counts;
             if (_loads >= MaxLoadsPerWalk || ZdoInventoryIO.IsBusy(chest)) return null;
             _loads++;
-            Inventory inv = LoadChest(chest);
+            Inventory inv = PlayerChests.Load(chest);
             if (inv == null) return null;
             RememberContainerNames(chest, inv);
             return _cache[chest.m_uid].Counts;
-        }
-
-        private static Inventory LoadChest(ZDO chest)
-        {
-            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(chest.GetPrefab()) : null;
-            Container template = ContainerRegistry.ResolveTemplate(prefab);
-            if (template == null) return null;
-            (int w, int h) = ContainerRows.GetGridSize(prefab, template);
-            return ZdoInventoryIO.Load(chest, w, h);
         }
 
         /// <summary>Whether the stack can be moved now. A stack a client owns is offered to it, or claimed
@@ -307,8 +298,7 @@ namespace Wonderland.Subsystems.ItemFlow
         /// destroyed (or keeps what did not fit). Returns how many stacks gave items.</summary>
         private static int Stow(ZDO chest, List<ZDO> stacks, string source)
         {
-            if (ZdoInventoryIO.IsBusy(chest)) return 0;
-            Inventory inv = LoadChest(chest);
+            Inventory inv = PlayerChests.Load(chest);
             if (inv == null) return 0;
             var moved = new List<KeyValuePair<ZDO, ItemDrop.ItemData>>();
             var amounts = new List<int>();

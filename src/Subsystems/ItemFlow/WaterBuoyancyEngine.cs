@@ -13,7 +13,6 @@ namespace Wonderland.Subsystems.ItemFlow
     public static class WaterBuoyancyEngine
     {
         public const float PickupGraceSeconds = 10f;
-        private static readonly HashSet<int> ItemPrefabs = new HashSet<int>();
         /// <summary>The ZDOs of the client batches since the last update.</summary>
         private static readonly List<ZDOID> Reported = new List<ZDOID>();
         private static readonly Dictionary<ZDOID, float> GraceUntil = new Dictionary<ZDOID, float>();
@@ -22,15 +21,10 @@ namespace Wonderland.Subsystems.ItemFlow
 
         public static void Initialize(Harmony harmony) => SubsystemRegistry.SafePatch(harmony, typeof(ZdoDataPatch));
 
-        /// <summary>Learns the ground item prefabs of the loaded game.</summary>
         public static void OnWorldReady()
         {
-            ItemPrefabs.Clear();
             Reported.Clear();
             GraceUntil.Clear();
-            if (ZNetScene.instance == null) return;
-            foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
-                if (prefab != null && prefab.GetComponent<ItemDrop>() != null) ItemPrefabs.Add(prefab.name.GetStableHashCode());
         }
 
         public static void OnUpdate(float dt)
@@ -48,7 +42,7 @@ namespace Wonderland.Subsystems.ItemFlow
 
         private static void Lift(ZDO zdo, float now)
         {
-            if (zdo == null || !ItemPrefabs.Contains(zdo.GetPrefab()) || ZoneSystem.instance == null) return;
+            if (zdo == null || !VacuumEngine.IsGroundItemPrefab(zdo.GetPrefab()) || ZoneSystem.instance == null) return;
             Vector3 position = zdo.GetPosition();
             float surface = ZoneSystem.instance.m_waterLevel;
             if (position.y >= surface) return;
