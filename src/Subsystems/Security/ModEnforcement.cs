@@ -62,15 +62,15 @@ namespace Wonderland.Subsystems.Security
         }
 
         /// <summary>
-        /// The Alice channel never reaches vanilla's handlers; a server-to-client message sent by a
-        /// client is flagged as well.
+        /// The Alice channel never reaches the server's own handlers; a server-to-client message sent by a
+        /// client is flagged as well. Routing to other peers is left to the gate: while the link is off it goes on.
         /// </summary>
         internal static bool AllowRoutedRpc(ZRoutedRpc.RoutedRPCData data)
         {
             if (!Active || data == null) return true;
             if (data.m_methodHash == RoutedRpcGate.AliceToClientHash && data.m_senderPeerID != ZNet.GetUID())
             {
-                Flag("AliceLink", ZNet.instance?.GetPeer(data.m_senderPeerID), "sent a server-to-client Alice message (ALICE_S2C) - dropped");
+                Flag("AliceLink", ZNet.instance?.GetPeer(data.m_senderPeerID), "sent a server-to-client Alice message (ALICE_S2C) - flagged, kept from the server's handlers");
                 return false;
             }
             return data.m_methodHash != RoutedRpcGate.AliceToServerHash;
