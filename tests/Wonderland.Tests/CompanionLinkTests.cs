@@ -134,6 +134,19 @@ namespace Wonderland.Tests
         }
 
         [Fact]
+        public void AWardHighAboveAChestStillGuardsIt()
+        {
+            using var w = TestWorld.Start(Link);
+            var ann = new AliceClient(w.Host, "Ann", new Vector3(2, 0, 0));
+            ann.Pair();
+            ZDO chest = w.Host.Spawn("piece_chest_wood", Vector3.zero);
+            ZDO ward = w.Host.Spawn("guard_stone", new Vector3(10, 40, 0));   // 10 m away across, on a cliff
+            ward.Set(ZDOVars.s_enabled, true);
+            ward.Set(ZDOVars.s_creator, 42L);
+            Assert.Equal(Status.Denied, ann.Request(Op.OpenContainer, x => x.Ref(new ZdoRef(chest.m_uid.UserID, chest.m_uid.ID)), out _));
+        }
+
+        [Fact]
         public void GateDropsForgedSendersExemptsAdminsRoutesAliceAndForgetsLeavers()
         {
             using var w = TestWorld.Start(Link);

@@ -124,7 +124,8 @@ namespace Wonderland.Tests
             }
             Assert.Equal(Status.Ok, Set(smelter, StationFlags.OreOn, StationFlags.None, false, out _));
             Assert.Equal(Status.Ok, Set(kiln, StationFlags.OreOn, StationFlags.All, true, out LinkReader r));   // toggle flips
-            Assert.Equal(StationFlags.Enabled | StationFlags.FuelOn, Rows(r).Single().Flags);
+            StationStatus kilnRow = Rows(r).Single();   // a kiln with its ore off is off at once, not waiting for input
+            Assert.Equal((StationFlags.Enabled | StationFlags.FuelOn, StationReason.Off), (kilnRow.Flags, kilnRow.Reason));
 
             Chest(w, new Vector3(0, 0, 0), ("Wood", 50), ("CopperOre", 20), ("Coal", 30));
             w.Host.Run(3f);

@@ -23,9 +23,10 @@ namespace Wonderland.Subsystems.Companion
             StationFlags flags = SupplySwitch.GetFlags(zdo.m_uid);
             StationReason reason;
             ushort fuelMs = 0xFFFF;
-            // Off when not enabled, or when an Other-kind station has its fuel flag cleared. Off
-            // and Blocked both report a note age of 0.
-            if ((flags & StationFlags.Enabled) == 0 || (kind == StationKind.Other && (flags & StationFlags.FuelOn) == 0))
+            // Off when not enabled, when an Other-kind station has its fuel flag cleared, or when a
+            // kiln (fed input only) has its ore flag cleared. Off and Blocked both report a note age of 0.
+            if ((flags & StationFlags.Enabled) == 0 || (kind == StationKind.Other && (flags & StationFlags.FuelOn) == 0)
+                || (kind == StationKind.Kiln && (flags & StationFlags.OreOn) == 0))
             {
                 reason = StationReason.Off;
                 fuelMs = 0;

@@ -66,12 +66,15 @@ namespace Wonderland.Subsystems.Companion
                 WardSet set = new WardSet();
                 if (_wards == null) Discover();
                 if (_wards == null || _wards.Count == 0) return set;
-                // A ward centred farther than radius plus the largest ward radius can't reach any
-                // point within radius of centre. The extra 1 is margin. For example, radius 5 with
-                // a largest ward of 32 searches 38.
-                foreach (ZDO zdo in ZdoSpatialQuery.FindNear(centre, radius + _maxRadius + 1f, _buffer))
+                // A ward centred farther (horizontally) than radius plus the largest ward radius can't
+                // reach any point within radius of centre. The extra 1 is margin. For example, radius 5
+                // with a largest ward of 32 searches 38. The search is by sector, with no height
+                // filter: a ward covers its radius at any height.
+                _buffer.Clear();
+                ZDOMan.instance?.FindObjects(centre, radius + _maxRadius + 1f, _buffer);
+                foreach (ZDO zdo in _buffer)
                 {
-                    if (!_wards.TryGetValue(zdo.GetPrefab(), out WardInfo info)) continue;
+                    if (zdo == null || !zdo.IsValid() || !_wards.TryGetValue(zdo.GetPrefab(), out WardInfo info)) continue;
                     if (!zdo.GetBool(ZDOVars.s_enabled, info.EnabledByDefault)) continue;
                     Vector3 pos = zdo.GetPosition();
                     // The stored count is clamped to 0–256 before it sizes the array.
