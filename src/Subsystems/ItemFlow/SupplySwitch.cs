@@ -146,7 +146,7 @@ namespace Wonderland.Subsystems.ItemFlow
             {
                 // Stations destroyed since the last save are dropped.
                 var stale = new List<ZDOID>();
-                foreach (ZDOID id in _flags.Keys) if (ZDOMan.instance?.GetZDO(id) == null) stale.Add(id);
+                if (ZDOMan.instance != null) foreach (ZDOID id in _flags.Keys) if (ZDOMan.instance.GetZDO(id) == null) stale.Add(id);
                 foreach (ZDOID id in stale) { _flags.Remove(id); _keys.Remove(id); }
                 var sb = new StringBuilder();
                 foreach (KeyValuePair<ZDOID, StationFlags> kv in _flags)
