@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using AliceLink;
@@ -247,6 +248,22 @@ namespace Wonderland.Tests
             w.Host.Plugin.Config.Bind("40 - AlteTec", "AlteTecStockTopItems", 40).Value = 0;
             w.Host.Run(10f);
             Assert.Null(Read(w, "altetec_wonderland_base.json")["stock"]);
+        }
+
+        [Fact]
+        public void TimestampsKeepTheirFormatUnderAServerCultureWithDotTimes()
+        {
+            CultureInfo was = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+            try
+            {
+                using var w = Start();
+                w.Host.Run(10f);
+                string text = File.ReadAllText(PathOf(w, "altetec_wonderland_base.json"));
+                Assert.Matches(@"""generated_at"": ""\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ""", text);
+                Assert.Matches(@"""tracking_since"": ""\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ""", text);
+            }
+            finally { CultureInfo.CurrentCulture = was; }
         }
 }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using BepInEx;
 using Newtonsoft.Json;
@@ -28,7 +29,7 @@ namespace Wonderland.Subsystems.AlteTec
         public static string FilePath() => Path.Combine(Paths.ConfigPath, "Wonderland.AlteTec." + ZNet.instance.GetWorldName() + ".json");
 
         /// <summary>UTC, to the second, as every AlteTec file carries it.</summary>
-        public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
         public static void MarkDirty() { _dirty = true; }
 
