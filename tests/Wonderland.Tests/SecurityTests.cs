@@ -118,6 +118,16 @@ namespace Wonderland.Tests
         }
 
         [Fact]
+        public void EquipmentGuardFlagsAnUnknownItemInBothHandsOnce()
+        {
+            using var w = TestWorld.Start();
+            ZNetPeer bob = w.Host.Connect("bob", new Vector3(5, 0, 5));
+            EditCharacter(w.Host, bob, z => { z.Set(ZDOVars.s_rightItem, "KnifeOfAllPower"); z.Set(ZDOVars.s_leftItem, "KnifeOfAllPower"); });
+            w.Host.Run(2.1f);
+            Assert.Contains("KnifeOfAllPower", Assert.Single(Audit(w, "Equipment")));
+        }
+
+        [Fact]
         public void VitalsGuardFlagsHealthAboveItsMaximum()
         {
             using var w = TestWorld.Start();

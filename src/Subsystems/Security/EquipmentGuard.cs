@@ -30,8 +30,7 @@ namespace Wonderland.Subsystems.Security
                 {
                     string item = c.Zdo.GetString(slot, "");
                     if (item.Length == 0 || ItemTierClassifier.Get(item.GetStableHashCode()) != null) continue;
-                    found.Add((c.Zdo, item));
-                    if (!_reported.Contains((c.Zdo, item)))
+                    if (found.Add((c.Zdo, item)) && !_reported.Contains((c.Zdo, item)))
                         ModEnforcement.Flag("Equipment", c.Peer, $"has {item} equipped, which is no item of this game");
                 }
             _reported = found;
