@@ -145,14 +145,15 @@ namespace Wonderland.Subsystems.Companion
         /// <summary>A peer left: every live reservation it held is handed back, and its expiry history is forgotten.</summary>
         public static void OnPeerDisconnected(long peerUid)
         {
+            // A peer that comes back starts its expiry count from zero, whether or not it still
+            // held a reservation.
+            _expiries.Remove(peerUid);
             if (_open.Count == 0) return;
             _scratch.Clear();
             // Ids are collected first because StartRefund can remove entries from _open, which
             // would break enumerating it.
             foreach (Escrow e in _open.Values) if (e.PeerUid == peerUid && !e.Refunding) _scratch.Add(e.Id);
             foreach (uint id in _scratch) StartRefund(_open[id], "player disconnected");
-            // A peer that comes back starts its expiry count from zero.
-            _expiries.Remove(peerUid);
         }
 
         /// <summary>One realtime clock for every reservation at once - expiry and refund retry both run here.</summary>
