@@ -211,6 +211,25 @@ namespace Wonderland.Tests
         }
 
         [Fact]
+        public void ARefundWaitsForAChestAPlayerHasOpenAndReportsAllItHandedBack()
+        {
+            using var w = TestWorld.Start(Cfg);
+            var a = new AliceClient(w.Host, "Alice", Here);
+            a.Pair();
+            ZDO near = Chest(w.Host, "piece_chest_wood", Here, Item("Wood", 6));
+            ZDO open = Chest(w.Host, "piece_chest_wood", Here + new Vector3(3f, 0f, 0f), Item("Wood", 9));
+            Assert.Equal(Status.Ok, Reserve(a, Wood, 15, out LinkReader r));
+            ZNetPeer bob = w.Host.Connect("Bob", Here);
+            open.SetOwner(bob.m_uid);
+            Assert.Equal(Status.Ok, Ticket(a, Op.CraftCancel, CraftReserveReply.Read(r).Id));
+            Assert.Equal((6, 0), (Held(near), Held(open)));
+            w.Host.Disconnect(bob);
+            w.Host.Run(2f);
+            Assert.Equal(9, Held(open));
+            Assert.Contains(w.Host.Log, l => l.Contains("handed back (cancelled) - 15 item(s) to their chest, 0 to a neighbouring chest, 0 to the item cache"));
+        }
+
+        [Fact]
         public void OnlyPlainStacksInChestsNobodyHoldsAreReserved()
         {
             using var w = TestWorld.Start(Cfg);

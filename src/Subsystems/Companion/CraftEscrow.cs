@@ -37,6 +37,7 @@ namespace Wonderland.Subsystems.Companion
         public float RefundSince = -1f; // realtime the reservation became refundable, or -1 while it's still live
         public float NextRefundTry;     // realtime; a refund held back only by a busy chest retries after this
         public string Reason = "";
+        public int BackToOriginal, BackToSibling, ToCache; // items handed back so far, over every refund pass
         public bool Refunding => RefundSince >= 0f;
         public int TotalItems()
         {
@@ -235,7 +236,6 @@ namespace Wonderland.Subsystems.Companion
         {
             // After RefundDeferSeconds the refund no longer waits for an open original chest.
             bool forceOriginal = force || now - e.RefundSince >= RefundDeferSeconds;
-            int backToOriginal = 0, backToSibling = 0, toCache = 0;
             // Runs backwards because entries are removed by index inside the loop.
             for (int i = e.Held.Count - 1; i >= 0; i--)
             {
@@ -247,14 +247,14 @@ namespace Wonderland.Subsystems.Companion
                 {
                     // While deferring, the whole entry waits, neighbours and cache included.
                     if (!forceOriginal && ZdoInventoryIO.IsBusy(chest)) continue; // open right now - try again on the next retry
-                    if (!ZdoInventoryIO.IsBusy(chest)) backToOriginal += PutBack(chest, h.Items);
+                    if (!ZdoInventoryIO.IsBusy(chest)) e.BackToOriginal += PutBack(chest, h.Items);
                 }
                 // Passing the original, which may be null, keeps it out of the neighbour search.
-                if (h.Items.Count > 0) backToSibling += PutInSiblings(h, chest, e.PlayerId);
-                if (h.Items.Count > 0) toCache += SendToCache(h, e);
+                if (h.Items.Count > 0) e.BackToSibling += PutInSiblings(h, chest, e.PlayerId);
+                if (h.Items.Count > 0) e.ToCache += SendToCache(h, e);
                 if (h.Items.Count == 0) e.Held.RemoveAt(i);
             }
-            if (e.Held.Count == 0) { _open.Remove(e.Id); WriteJournal(); WonderlandDebug.LogAlways($"[CraftEscrow] #{e.Id} {e.PlayerName} ({e.Purpose}): handed back ({e.Reason}) - {backToOriginal} item(s) to their chest, {backToSibling} to a neighbouring chest, {toCache} to the item cache."); }
+            if (e.Held.Count == 0) { _open.Remove(e.Id); WriteJournal(); WonderlandDebug.LogAlways($"[CraftEscrow] #{e.Id} {e.PlayerName} ({e.Purpose}): handed back ({e.Reason}) - {e.BackToOriginal} item(s) to their chest, {e.BackToSibling} to a neighbouring chest, {e.ToCache} to the item cache."); }
             else { WriteJournal(); e.NextRefundTry = now + RefundRetrySeconds; } // keep the journal in step with what is still held before waiting for the retry
         }
 
