@@ -230,5 +230,22 @@ namespace Wonderland.Tests
             w.Host.Run(0.3f);
             Assert.Equal(-(int)Status.BadRequest, Nudge());
         }
+
+        [Fact]
+        public void AShipHoldKeepsItsSettingsWhereItSailedTo()
+        {
+            using var w = TestWorld.Start(Coop);
+            var alice = new AliceClient(w.Host, "Alice", new Vector3(10, 0, 14));
+            alice.Pair();
+            ZDO karve = w.Host.Spawn("Karve", new Vector3(10, 0, 10));
+            Assert.Equal(Status.Ok, SetPrefs(alice, karve, VacuumMode.CatchAll));
+            w.Host.Run(16f);   // the settings are saved
+            ZDO sailed = StandInHost.ClientCopy(karve);
+            sailed.SetPosition(new Vector3(300, 0, 10));
+            w.Host.SendZdoData(alice.Peer, sailed);
+            w.Restart();
+            w.Host.Run(1f);
+            Assert.Contains(w.Host.Log, l => l.Contains("loaded 1 chest setting(s) (1 sink(s))"));
+        }
     }
 }

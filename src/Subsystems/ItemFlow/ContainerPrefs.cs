@@ -214,8 +214,8 @@ namespace Wonderland.Subsystems.ItemFlow
                     return false;
                 }
                 _prefs[chest] = data;
-                // The persistent key is captured once. If the ZDO can't be found, the entry lives
-                // in memory but Save counts it as unsaved and does not write it.
+                // The persistent key is captured here and taken again at each save. If the ZDO can't
+                // be found, the entry lives in memory but Save counts it as unsaved and does not write it.
                 if (!_keys.ContainsKey(chest))
                 {
                     var zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(chest) : null;
@@ -258,6 +258,8 @@ namespace Wonderland.Subsystems.ItemFlow
 
         public static void Shutdown()
         {
+            // A hold whose ship sailed since the last save is saved again, keyed where it is now.
+            foreach (var kv in _keys) if (ZDOMan.instance?.GetZDO(kv.Key) is ZDO z && ZdoPersistKey.Make(z) != kv.Value) _dirty = true;
             if (_dirty) Save();
         }
 
@@ -311,10 +313,11 @@ namespace Wonderland.Subsystems.ItemFlow
             {
                 if (ZDOMan.instance != null)
                 {
-                    // Prune chests destroyed since the last save.
+                    // Prune chests destroyed since the last save; the others are keyed where they are
+                    // now, as a ship's hold moves with its ship.
                     var stale = new List<ZDOID>();
                     foreach (var kv in _prefs)
-                        if (ZDOMan.instance.GetZDO(kv.Key) == null) stale.Add(kv.Key);
+                        if (ZDOMan.instance.GetZDO(kv.Key) is ZDO live) _keys[kv.Key] = ZdoPersistKey.Make(live); else stale.Add(kv.Key);
                     foreach (var id in stale)
                     {
                         if (_prefs.TryGetValue(id, out var pruned) && pruned.Mode == ChestVacuumMode.CatchAll) _sinks--;
