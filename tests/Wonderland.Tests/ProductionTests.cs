@@ -136,7 +136,9 @@ namespace Wonderland.Tests
             Assert.Equal(StationReason.Off, Rows(r).Single().Reason);
 
             Assert.Equal(Status.Ok, Set(smelter, StationFlags.OreOn, StationFlags.OreOn, false, out _));
-            Assert.Equal(Status.Ok, Set(kiln, StationFlags.OreOn, StationFlags.OreOn, false, out _));
+            Assert.Equal(Status.Ok, Set(kiln, StationFlags.OreOn, StationFlags.OreOn, false, out r));
+            kilnRow = Rows(r).Single();   // back on: the visit while its ore was off gives it no reason
+            Assert.Equal((StationFlags.All, StationReason.None, (ushort)0xFFFF), (kilnRow.Flags, kilnRow.Reason, kilnRow.NoteAgeSeconds));
             w.Host.Run(3f);
             Assert.Equal(10, smelter.GetInt(ZDOVars.s_queued));
             Assert.Equal(25, kiln.GetInt(ZDOVars.s_queued));

@@ -34,7 +34,7 @@ namespace Wonderland.Subsystems.ItemFlow
             public readonly List<KeyValuePair<string, string>> Inputs = new List<KeyValuePair<string, string>>();
         }
 
-        private struct StationNote { public StationReason Reason; public float At; }
+        private struct StationNote { public StationReason Reason; public float At; public StationFlags Flags; }
 
         private static readonly Dictionary<int, StationType> Types = new Dictionary<int, StationType>();
         private static readonly Dictionary<ZDOID, StationNote> Notes = new Dictionary<ZDOID, StationNote>();
@@ -113,10 +113,10 @@ namespace Wonderland.Subsystems.ItemFlow
         }
 
         /// <summary>Why the station was or wasn't fed on its last visit, and how many seconds ago; None and
-        /// 0xFFFF when it was never visited.</summary>
+        /// 0xFFFF when it was never visited under its current switches.</summary>
         public static StationReason LastReason(ZDOID station, out ushort noteAgeSeconds)
         {
-            if (!Notes.TryGetValue(station, out StationNote note))
+            if (!Notes.TryGetValue(station, out StationNote note) || note.Flags != SupplySwitch.GetFlags(station))
             {
                 noteAgeSeconds = 0xFFFF;
                 return StationReason.None;
@@ -216,6 +216,6 @@ namespace Wonderland.Subsystems.ItemFlow
         }
 
         private static void Note(ZDO station, StationReason reason) =>
-            Notes[station.m_uid] = new StationNote { Reason = reason, At = Time.time };
+            Notes[station.m_uid] = new StationNote { Reason = reason, At = Time.time, Flags = SupplySwitch.GetFlags(station.m_uid) };
     }
 }
