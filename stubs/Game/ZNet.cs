@@ -121,7 +121,7 @@ public partial class ZNet
         _worldLoaded = false;
     }
 
-    // Called by the host every frame: kicks that are due, and the player list once a second.
+    // Called by the host every frame: the player list once a second.
     public void Update(float dt)
     {
         _playerListTimer += dt;
