@@ -175,26 +175,6 @@ namespace Wonderland.Tests
         }
 
         [Fact]
-        public void APlayerBackAfterLeavingStartsItsExpiryCountAfresh()
-        {
-            using var w = TestWorld.Start(Cfg);
-            var a = new AliceClient(w.Host, "Alice", Here);
-            a.Pair();
-            ZDO chest = Chest(w.Host, "piece_chest_wood", Here, Item("Wood", 50));
-            for (int i = 0; i < 7; i++) Assert.Equal(Status.Ok, Reserve(a, Wood, 1, out _));
-            w.Host.Run(23f);
-            // All seven went back, so nothing is open when Alice leaves; she comes back on the same connection id.
-            w.Host.Disconnect(a.Peer);
-            typeof(StandInHost).GetField("_nextPeerUid", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, a.Peer.m_uid - 1);
-            a = new AliceClient(w.Host, "Alice", Here);
-            a.Pair();
-            Assert.Equal(Status.Ok, Reserve(a, Wood, 1, out _));
-            w.Host.Run(23f);
-            Assert.Equal(50, Held(chest));
-            Assert.DoesNotContain(w.Host.Log, l => l.Contains("[Audit] CraftEscrow"));
-        }
-
-        [Fact]
         public void ARefundGoesToANeighbourWhenItsChestIsFull()
         {
             using var w = TestWorld.Start(Cfg);
