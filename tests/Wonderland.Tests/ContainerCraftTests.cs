@@ -235,9 +235,13 @@ namespace Wonderland.Tests
             bobs.SetOwner(bob.m_uid);
             Assert.Equal(Status.Busy, Reserve(a, Wood, 4, out _));
             w.Host.Disconnect(bob);
-            Assert.Equal(Status.Ok, Reserve(a, Wood, 4, out _));
+            Assert.Equal(Status.Ok, Reserve(a, Wood, 4, out r));
             Assert.Equal(0, Contents(chest).GetAllItems().Count(i => i.m_stack < 10 && i.m_shared.m_name == Wood));
             Assert.Equal(9, Held(bobs));
+
+            // Cancelled, the plain stacks go back apart from the chest's other wood, so all 13 can be reserved again.
+            Assert.Equal(Status.Ok, Ticket(a, Op.CraftCancel, CraftReserveReply.Read(r).Id));
+            Assert.Equal(Status.Ok, Reserve(a, Wood, 13, out _));
         }
 
         /// <summary>A killed server process takes the mod's memory with it; the test process keeps the mod's
