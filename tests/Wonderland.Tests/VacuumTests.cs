@@ -247,5 +247,13 @@ namespace Wonderland.Tests
             w.Host.Run(1f);
             Assert.Contains(w.Host.Log, l => l.Contains("loaded 1 chest setting(s) (1 sink(s))"));
         }
+
+        [Fact]
+        public void TheWelcomeTellsTheVacuumRadiusTheServerUses()
+        {
+            using var w = TestWorld.Start(Coop.Concat(new[] { "VacuumRadius = 1" }).ToArray());
+            var alice = new AliceClient(w.Host, "Alice", Vector3.zero);
+            Assert.Equal(2f, alice.Pair().Params.GetF32(ParamKey.VacuumRadius, 0f));   // the vacuum reaches 2 m at least
+        }
     }
 }
