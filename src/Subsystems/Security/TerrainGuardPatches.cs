@@ -32,7 +32,7 @@ namespace Wonderland.Subsystems.Security
                 TerrainGuard.BeginPacket(ZNet.instance.GetPeer(rpc));
             }
 
-            // Reset even when Valheim's own handler throws.
+            // Reset even when the game's own handler throws.
             [HarmonyFinalizer]
             public static Exception Finalizer(Exception __exception)
             {
