@@ -90,7 +90,7 @@ namespace AliceLink
             _len += 4;
             return this;
         }
-        public LinkWriter Str(string s, int maxBytes = 512)
+        public LinkWriter Str(string s, int maxBytes = LinkLimits.MaxString)
         {
             // A null string is sent as empty. The limit counts UTF-8 bytes, not chars: 200
             // three-byte characters are 600 bytes and fail the default 512. This encoder does not
@@ -132,7 +132,7 @@ namespace AliceLink
         /// Count rejects lists above 512 before the ushort cast, matching LinkReader.Count's
         /// default.
         /// </summary>
-        public LinkWriter Count(int n) { if (n < 0 || n > 512) throw new ArgumentException("list of " + n + " elements exceeds the limit of " + 512); return U16((ushort)n); }
+        public LinkWriter Count(int n) { if (n < 0 || n > LinkLimits.MaxList) throw new ArgumentException("list of " + n + " elements exceeds the limit of " + LinkLimits.MaxList); return U16((ushort)n); }
 
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, false);
     }
@@ -156,7 +156,7 @@ namespace AliceLink
             if (data == null || offset < 0 || length < 0 || offset + length > data.Length) throw new LinkFormatException("bad buffer");
             // The 64 KiB cap covers the whole slice, envelope included, and is checked before any
             // field is read.
-            if (length > 65536) throw new LinkFormatException("message of " + length + " bytes exceeds the limit of " + 65536);
+            if (length > LinkLimits.MaxPacket) throw new LinkFormatException("message of " + length + " bytes exceeds the limit of " + LinkLimits.MaxPacket);
             _b = data; _p = offset; _end = offset + length;
         }
 
@@ -189,7 +189,7 @@ namespace AliceLink
             if (!BitConverter.IsLittleEndian) Array.Reverse(four);
             return BitConverter.ToSingle(four, 0);
         }
-        public string Str(int maxBytes = 512)
+        public string Str(int maxBytes = LinkLimits.MaxString)
         {
             int n = U16();
             // The limit is checked before Need, so an oversized length is reported as over the
@@ -224,7 +224,7 @@ namespace AliceLink
         }
         public ZdoRef Ref() { long u = I64(); uint id = U32(); return new ZdoRef(u, id); }
         public void Vec3(out float x, out float y, out float z) { x = F32(); y = F32(); z = F32(); }
-        public int Count(int max = 512) { int n = U16(); if (n > max) throw new LinkFormatException("list of " + n + " elements exceeds the limit of " + max); return n; }
+        public int Count(int max = LinkLimits.MaxList) { int n = U16(); if (n > max) throw new LinkFormatException("list of " + n + " elements exceeds the limit of " + max); return n; }
         /// <summary>
         /// Rest consumes everything left and returns an empty array when the reader is already at
         /// the end.
@@ -357,7 +357,7 @@ namespace AliceLink
 
         public ParamBag SetBlob(ParamKey key, byte[] blob)
         {
-            if (blob.Length > 0x8000) throw new ArgumentException("param " + key + " of " + blob.Length + " bytes exceeds the limit of " + 0x8000);
+            if (blob.Length > LinkLimits.MaxParamBlob) throw new ArgumentException("param " + key + " of " + blob.Length + " bytes exceeds the limit of " + LinkLimits.MaxParamBlob);
             _d[(byte)key] = blob;
             return this;
         }
@@ -437,7 +437,7 @@ namespace AliceLink
             {
                 byte key = r.U8();
                 // A repeated key overwrites the earlier one, so the last entry wins.
-                p._d[key] = r.Bytes(0x8000); // whole-message cap still applies
+                p._d[key] = r.Bytes(LinkLimits.MaxParamBlob); // whole-message cap still applies
             }
             return p;
         }
@@ -574,8 +574,7 @@ namespace AliceLink
             // Purpose is an optional trailing byte: when the message ends after Needs it reads as
             // 0. This works only while Purpose stays the last field on the wire. The initializer
             // runs in the order written, so Station and Needs are consumed first.
-            var q = new CraftReserveReq { Station = r.Ref(), Needs = CraftNeed.ReadList(r), Purpose = (CraftPurpose)(r.Remaining > 0 ? r.U8() : 0) };
-            return q;
+            return new CraftReserveReq { Station = r.Ref(), Needs = CraftNeed.ReadList(r), Purpose = (CraftPurpose)(r.Remaining > 0 ? r.U8() : 0) };
         }
     }
 
