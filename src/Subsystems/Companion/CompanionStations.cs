@@ -22,23 +22,23 @@ namespace Wonderland.Subsystems.Companion
             ProductionSupplyEngine.TryDescribeStation(zdo, out StationKind kind, out string prefab);
             StationFlags flags = SupplySwitch.GetFlags(zdo.m_uid);
             StationReason reason;
-            ushort fuelMs = 0xFFFF;
+            ushort noteAge = 0xFFFF;
             // Off when not enabled, when an Other-kind station has its fuel flag cleared, or when a
             // kiln (fed input only) has its ore flag cleared. Off and Blocked both report a note age of 0.
             if ((flags & StationFlags.Enabled) == 0 || (kind == StationKind.Other && (flags & StationFlags.FuelOn) == 0)
                 || (kind == StationKind.Kiln && (flags & StationFlags.OreOn) == 0))
             {
                 reason = StationReason.Off;
-                fuelMs = 0;
+                noteAge = 0;
             }
             else if (!ProductionSupplyEngine.IsRunning)
             {
                 reason = StationReason.Blocked;
-                fuelMs = 0;
+                noteAge = 0;
             }
             else
             {
-                reason = ProductionSupplyEngine.LastReason(zdo.m_uid, out fuelMs);
+                reason = ProductionSupplyEngine.LastReason(zdo.m_uid, out noteAge);
             }
             Vector3 p = zdo.GetPosition();
             return new StationStatus
@@ -48,7 +48,7 @@ namespace Wonderland.Subsystems.Companion
                 Kind = kind,
                 Flags = flags,
                 Reason = reason,
-                NoteAgeSeconds = fuelMs,
+                NoteAgeSeconds = noteAge,
                 X = p.x, Y = p.y, Z = p.z
             };
         }
@@ -89,14 +89,14 @@ namespace Wonderland.Subsystems.Companion
             int cap = CompanionLink.AreaMaxRows;
             Vector3 at = who.Position;
             List<StationStatus> list = new List<StationStatus>();
-            if (req.Mode == 0)
+            if (req.Mode == QueryStationsReq.ModeAround)
             {
                 // Centred on the player, radius capped at the link's area radius.
                 float radius = ClampRadius(req.Radius);
                 foreach (ZDO zdo in ProductionSupplyEngine.FindStations(at, radius, cap))
                     list.Add(Describe(zdo));
             }
-            else if (req.Mode == 1)
+            else if (req.Mode == QueryStationsReq.ModeIds)
             {
                 // Refs, capped at the area's row limit. Refs that no longer resolve, or lie outside the area radius, are dropped.
                 float radius = CompanionLink.AreaRadius;
