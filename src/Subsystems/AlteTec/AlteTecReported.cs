@@ -38,8 +38,8 @@ public static class AlteTecReported
     /// can be changed without a restart. Never below 30 seconds.
     /// </summary>
     public static int MinSeconds =>
-        Math.Max(BossLastHitsPerMinute,
-            WonderlandConfig.AlteTecReportMinSeconds?.Value ?? CraftsPerMinute);
+        Math.Max(30,
+            WonderlandConfig.AlteTecReportMinSeconds?.Value ?? 60);
 
     /// <summary>
     /// What a skill name has to look like to be taken: letters, spaces, apostrophes

@@ -371,7 +371,7 @@ namespace Wonderland.Subsystems.Companion
             {
                 bag.SetU16(AliceLink.ParamKey.VacuumFlags, CompanionVacuum.Flags());
                 bag.SetF32(AliceLink.ParamKey.VacuumRadius,
-                    Mathf.Max(2f, WonderlandConfig.VacuumRadius?.Value ?? AdvertiseRepeatDelay));
+                    Mathf.Max(2f, WonderlandConfig.VacuumRadius?.Value ?? 10f));
                 // The vacuum parameters are sent only when the vacuum feature is granted.
                 bag.SetU16(AliceLink.ParamKey.PrefsFilterMax, 16);
             }

@@ -231,7 +231,7 @@ namespace Wonderland.Subsystems.Companion
             if (_pendingNudges.Count > 0 || _nudgeQueue.Count > 0) DrainNudges(dt, now);
             else _nudgeTokens = UnityEngine.Mathf.Min(NudgesPerSecond, _nudgeTokens + dt * NudgesPerSecond);
             if (_movedPending.Count > 0) FlushToasts(now);
-            if (now >= _backoffPruneAt) { _backoffPruneAt = now + ToastRange; PruneBackoff(now); }
+            if (now >= _backoffPruneAt) { _backoffPruneAt = now + 30f; PruneBackoff(now); }
             if (now - _statsAt >= StatsInterval) { _statsAt = now; LogStats(); }
         }
 
