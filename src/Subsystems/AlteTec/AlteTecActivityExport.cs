@@ -105,7 +105,7 @@ namespace Wonderland.Subsystems.AlteTec
             {
                 { "schema_version", 1 },
                 { "generated_at", now },
-                { "source", "Wonderland 1.12.4" },
+                { "source", "Wonderland " + WonderlandPlugin.Version },
                 { "intervals", new Dictionary<string, object>
                     { { "write_seconds", (int)AlteTecSubsystem.EffectiveWriteSeconds() } } },
                 { "tracking_since", string.IsNullOrEmpty(registry.activity_since) ? now : registry.activity_since },

@@ -256,7 +256,7 @@ namespace Wonderland.Subsystems.AlteTec
             {
                 { "schema_version", 1 },
                 { "generated_at", now },
-                { "source", "Wonderland 1.12.4" },
+                { "source", "Wonderland " + WonderlandPlugin.Version },
                 { "intervals", new Dictionary<string, object>
                     { { "write_seconds", (int)AlteTecSubsystem.EffectiveWriteSeconds() } } },
                 { "tracking_since", registry.tracking_since },

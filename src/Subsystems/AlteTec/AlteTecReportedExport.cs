@@ -19,7 +19,7 @@ namespace Wonderland.Subsystems.AlteTec
     {
         public static string FilePath()
         {
-            return Path.Combine(Paths.ConfigPath, "Wonderland", "altetec_wonderland_reported.json");
+            return Path.Combine(Paths.ConfigPath, "Wonderland", AlteTecReported.FileName);
         }
 
         public static void Write()
@@ -97,7 +97,7 @@ namespace Wonderland.Subsystems.AlteTec
             {
                 { "schema_version", 1 },
                 { "generated_at", now },
-                { "source", "Wonderland 1.12.4" },
+                { "source", "Wonderland " + WonderlandPlugin.Version },
                 { "intervals", new Dictionary<string, object> { { "write_seconds", (int)AlteTecSubsystem.EffectiveWriteSeconds() } } },
                 { "tracking_since", string.IsNullOrEmpty(reg.reported_since) ? now : reg.reported_since },
                 { "export_notes", "Reported by players' own Alice clients from the game's own character statistics, and NOT verified by the server - every figure carries _reported for that reason, and nothing in " + "altetec_wonderland.json"

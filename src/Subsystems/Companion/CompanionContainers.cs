@@ -82,7 +82,7 @@ internal static class CompanionContainers {
             return AliceLink.Status.Insufficient;
         }
         // Clamped so the ushort cast cannot wrap. For example, 70000 claimed sends 65535.
-        ushort count = (ushort)Mathf.Clamp(claimed, 0, 65535);
+        ushort count = (ushort)Mathf.Clamp(claimed, 0, ushort.MaxValue);
         body = w => w.U16(count);
         return AliceLink.Status.Ok;
     }

@@ -373,7 +373,7 @@ namespace Wonderland.Subsystems.Companion
                 bag.SetF32(AliceLink.ParamKey.VacuumRadius,
                     Mathf.Max(2f, WonderlandConfig.VacuumRadius?.Value ?? 10f));
                 // The vacuum parameters are sent only when the vacuum feature is granted.
-                bag.SetU16(AliceLink.ParamKey.PrefsFilterMax, 16);
+                bag.SetU16(AliceLink.ParamKey.PrefsFilterMax, ContainerPrefs.MaxFilter);
             }
             return bag;
         }
@@ -488,7 +488,7 @@ namespace Wonderland.Subsystems.Companion
             s.NextAdvertAt = now + AdvertiseRepeatDelay;
 
             Send(s, AliceLink.LinkEnvelope.EncodeAdvertise(
-                new AliceLink.AdvertiseMsg { ServerVersion = "1.12.4", Nonce = s.Nonce }));
+                new AliceLink.AdvertiseMsg { ServerVersion = WonderlandPlugin.Version, Nonce = s.Nonce }));
         }
 
         /// <summary>

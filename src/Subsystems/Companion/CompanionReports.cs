@@ -33,7 +33,7 @@ namespace Wonderland.Subsystems.Companion
             {
                 // Delta is unsigned, so the accepted range is 0 to 1000000 inclusive. This bound
                 // is checked before the duplicate check.
-                if (d.Delta > 1000000u) return AliceLink.Status.BadRequest; // no single report comes anywhere near a million
+                if (d.Delta > AlteTecReported.MaxDelta) return AliceLink.Status.BadRequest; // no single report comes anywhere near a million
                 switch (d.Stat)
                 {
                     case ReportedStat.Crafts:       if (seenCrafts)       return AliceLink.Status.BadRequest; seenCrafts = true;       crafts = d.Delta;     break;

@@ -685,7 +685,7 @@ namespace Wonderland.Subsystems.Companion
                     if (!token.StartsWith("$", StringComparison.Ordinal) || !ContainerPrefs.IsValidToken(token.Trim())) return AliceLink.Status.BadRequest;
                     tokens.Add(token.Trim());
                 }
-                if (tokens.Count > 16) return AliceLink.Status.BadRequest;
+                if (tokens.Count > ContainerPrefs.MaxFilter) return AliceLink.Status.BadRequest;
             }
             AliceLink.Status chestStatus = CheckChest(who, chest, out ZDO zdo);
             if (chestStatus != AliceLink.Status.Ok) return chestStatus;

@@ -108,7 +108,7 @@ namespace Wonderland.Subsystems.Security
             {
                 // An Alice packet: a byte array wrapped as the rpc's single parameter.
                 var payload = new byte[] { 0xA1, 0x81, 1, 2, 3, 0x00, 0xFF, 0x80 };
-                int hash = StringExtensionMethods.GetStableHashCode("ALICE_C2S");
+                int hash = AliceToServer;
 
                 var data = new ZRoutedRpc.RoutedRPCData
                 {
