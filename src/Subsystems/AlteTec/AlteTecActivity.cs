@@ -151,8 +151,8 @@ namespace Wonderland.Subsystems.AlteTec
         /// Keyed by boss prefab name. The value holds the last seen position and its
         /// Time.realtimeSinceStartup.
         /// </summary>
-        private static readonly Dictionary<string, (Vector3, float)> BossLastSeen =
-            new Dictionary<string, (Vector3, float)>();
+        private static readonly Dictionary<string, (Vector3 Position, float At)> BossLastSeen =
+            new Dictionary<string, (Vector3 Position, float At)>();
         private static readonly List<ZDO> Scratch = new List<ZDO>();
 
         // A defeat credits the players within 60 m of where the boss was last seen.
@@ -212,10 +212,10 @@ namespace Wonderland.Subsystems.AlteTec
             // The display name must match a BossPrefabByName key exactly (ordinal,
             // case-sensitive), or nothing is credited.
             if (!On || !AlteTecStats.Loaded || !BossPrefabByName.TryGetValue(bossDisplayName, out prefab)) return;
-            (Vector3, float) seen;
+            (Vector3 Position, float At) seen;
             // If there is no sighting, or the last one is older than 900 s, nobody is credited.
             if (!BossLastSeen.TryGetValue(prefab, out seen)
-                || Time.realtimeSinceStartup - seen.Item2 > BossSeenForgetSeconds) return;
+                || Time.realtimeSinceStartup - seen.At > BossSeenForgetSeconds) return;
 
             int credited = 0;
             // Uses the last sweep's snapshot, or ConnectedCharacters.All() before the first sweep.
@@ -224,7 +224,7 @@ namespace Wonderland.Subsystems.AlteTec
                 if (c.Zdo == null || !c.Zdo.IsValid() || c.PlayerId == 0) continue;
                 // Squared comparison against 3600 (60 m squared). Unlike distance travelled, this
                 // is full 3D distance.
-                if ((c.Position - seen.Item1).sqrMagnitude > BossFightRadius * BossFightRadius) continue;
+                if ((c.Position - seen.Position).sqrMagnitude > BossFightRadius * BossFightRadius) continue;
                 AlteTecStats.PlayerRow row = AlteTecStats.EnsureRow(c.PlayerId, c.Name);
                 if (row == null) continue;
                 row.boss_fights++;

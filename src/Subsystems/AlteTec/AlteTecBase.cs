@@ -223,9 +223,9 @@ namespace Wonderland.Subsystems.AlteTec
         /// </summary>
         private static string FallbackName(string sharedName)
         {
-            bool var = sharedName.StartsWith("$item_", StringComparison.OrdinalIgnoreCase);
+            bool itemPrefix = sharedName.StartsWith("$item_", StringComparison.OrdinalIgnoreCase);
             // 6 is the length of "$item_", matched without regard to case.
-            string name = var ? sharedName.Substring(6) : sharedName.TrimStart('$');
+            string name = itemPrefix ? sharedName.Substring(6) : sharedName.TrimStart('$');
             return name.Length > 0 ? name : "unknown";
         }
 
@@ -283,14 +283,14 @@ namespace Wonderland.Subsystems.AlteTec
                 root["stock_notes"] = "stock_by_item is what the world's player-built chests and ship holds contain, by prefab name (Wood, IronScrap), the most plentiful first; tombstones and world loot are not counted. It is a snapshot from stock_measured_at (null until the first pass has finished after a start), never live, and it counts items sitting in chests - not what players carry. stock_items_total and stock_item_types cover every type, not only the listed ones.";
             }
 
-            int visited, fed, blockedFuel, blockedInput;
-            ProductionSupplyEngine.Census(CensusAgeSeconds, out visited, out fed, out blockedFuel, out blockedInput);
+            int visited, fed, waitingFuel, waitingInput;
+            ProductionSupplyEngine.Census(CensusAgeSeconds, out visited, out fed, out waitingFuel, out waitingInput);
             root["production"] = new Dictionary<string, object>
             {
                 { "stations_visited_recently", visited },
                 { "stations_fed_recently", fed },
-                { "stations_waiting_fuel", blockedFuel },
-                { "stations_waiting_input", blockedInput },
+                { "stations_waiting_fuel", waitingFuel },
+                { "stations_waiting_input", waitingInput },
                 { "production_items_fed_last_24h", AlteTecStats.Last24h("ProductionSupply") },
             };
             root["production_notes"] = "The automatic feeding of kilns, smelters and fires, as the server last saw each station within the past ten minutes: stations_visited_recently is how many it looked at, stations_fed_recently how many it gave something to on their latest visit, stations_waiting_fuel and stations_waiting_input how many it could not feed for want of a chest with fuel or the right material in reach. Counts since the server last started; stations switched off are in altetec_wonderland.json. These are Wonderland's automation, never a player's own actions.";

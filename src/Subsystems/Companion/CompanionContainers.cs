@@ -49,8 +49,8 @@ internal static class CompanionContainers {
         // Unowned or server-owned containers are handed over. A peer's ownership blocks only when
         // that peer simulates this position.
         if (owner != 0L && owner != ZNet.GetUID()) {
-            ZNetPeer op = ZNet.instance.GetPeer(owner);
-            if (op != null && ProductionSupplyEngine.PeerSimulates(op, pos)) {
+            ZNetPeer ownerPeer = ZNet.instance.GetPeer(owner);
+            if (ownerPeer != null && ProductionSupplyEngine.PeerSimulates(ownerPeer, pos)) {
                 return AliceLink.Status.Stale; // a real player owns it; they use their own tools
             }
         }

@@ -177,9 +177,9 @@ namespace Wonderland.Subsystems.Companion
                 }
                 // A station with build range 20 allows 24; one with range 30 allows 30, not 34.
                 // Squared lengths are compared, so no square root is taken.
-                float box = Mathf.Min(station.m_rangeBuild + StationSlack, StationReachCap);
+                float reach = Mathf.Min(station.m_rangeBuild + StationSlack, StationReachCap);
                 var d = stationZdo.GetPosition() - who.Position;
-                if (d.sqrMagnitude > box * box)
+                if (d.sqrMagnitude > reach * reach)
                 {
                     return AliceLink.Status.OutOfRange;
                 }
@@ -310,7 +310,7 @@ namespace Wonderland.Subsystems.Companion
                 {
                     // Summed as long and capped at 65535 when sent. Chests past the load budget or
                     // skipped as busy are not counted.
-                    long best = 0;
+                    long total = 0;
                     foreach (var source in sources)
                     {
                         var take = LoadSource(source, token, takes, takeOrder, ref loaded, ref anyBusy);
@@ -320,11 +320,11 @@ namespace Wonderland.Subsystems.Companion
                         }
                         foreach (var stack in EligibleStacks(take.Inventory, token))
                         {
-                            best += stack.m_stack;
+                            total += stack.m_stack;
                         }
                     }
                     available.Add(new AliceLink.CraftNeed
-                        { Item = token, Amount = (ushort)Math.Min(best, ushort.MaxValue) });
+                        { Item = token, Amount = (ushort)Math.Min(total, ushort.MaxValue) });
                 }
                 body = w => AliceLink.CraftNeed.WriteList(w, available);
                 return AliceLink.Status.Insufficient;
@@ -353,16 +353,16 @@ namespace Wonderland.Subsystems.Companion
                     continue;
                 }
 
-                var held2 = new HeldStacks { Chest = chestId, ChestPos = take.Chest.GetPosition() };
+                var held = new HeldStacks { Chest = chestId, ChestPos = take.Chest.GetPosition() };
                 foreach (var (stack, amount) in take.Stacks)
                 {
                     // The clone records the amount taken, apart from the live stack that the
                     // removal pass changes later.
                     var kept = stack.Clone();
                     kept.m_stack = amount;
-                    held2.Items.Add(kept);
+                    held.Items.Add(kept);
                 }
-                escrow.Held.Add(held2);
+                escrow.Held.Add(held);
             }
 
             // Opened BEFORE the chests are written, and the write-back is wrapped so a failure there
@@ -452,7 +452,7 @@ namespace Wonderland.Subsystems.Companion
             }
 
             var grid = ContainerRows.GetGridSize(source.Prefab, source.Template);
-            var inventory = ZdoInventoryIO.Load(source.Zdo, grid.Item1, grid.Item2);
+            var inventory = ZdoInventoryIO.Load(source.Zdo, grid.width, grid.height);
             loaded++;
             if (inventory == null)
             {

@@ -222,8 +222,8 @@ namespace Wonderland.Subsystems.Companion
         /// never counted against it.
         /// </summary>
         public static bool InEndedGrace(long peerUid) =>
-            _ended.Count > 0 && _ended.TryGetValue(peerUid, out EndedLink now) && now != null
-            && Time.realtimeSinceStartup - now.At < EndedGraceSeconds;
+            _ended.Count > 0 && _ended.TryGetValue(peerUid, out EndedLink rec) && rec != null
+            && Time.realtimeSinceStartup - rec.At < EndedGraceSeconds;
 
         public static bool AnyEndedGrace => _ended.Count > 0;
 

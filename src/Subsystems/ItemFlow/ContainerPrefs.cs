@@ -432,8 +432,8 @@ namespace Wonderland.Subsystems.ItemFlow
                     // Defaults are never stored, and the file can't hold more than MaxEntries
                     // chests.
                     if (data.IsDefault || _pending.Count >= MaxEntries) continue;
-                    if (!ZdoPersistKey.TryParse(id.Substring(1), out var wkPrefab, out var wkPos)) continue;
-                    _pending.Add(new PendingChest { Prefab = wkPrefab, Position = wkPos, Data = data });
+                    if (!ZdoPersistKey.TryParse(id.Substring(1), out var prefab, out var position)) continue;
+                    _pending.Add(new PendingChest { Prefab = prefab, Position = position, Data = data });
                 }
                 if (_legacyLines > 0)
                     WonderlandDebug.LogAlways("[ContainerPrefs] " + _legacyLines + " line(s) in " + path
