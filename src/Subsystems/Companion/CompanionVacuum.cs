@@ -654,7 +654,7 @@ namespace Wonderland.Subsystems.Companion
         {
             prefs = ContainerPrefsData.Default;
             if (!PrefsOn) return AliceLink.Status.Disabled;
-            AliceLink.Status chestStatus = CheckChest(who, chest, out ZDO zdo);
+            AliceLink.Status chestStatus = CheckChest(who, chest, out _);
             if (chestStatus != AliceLink.Status.Ok) return chestStatus;
             prefs = ContainerPrefs.Stored(chest);
             return AliceLink.Status.Ok;
@@ -687,7 +687,7 @@ namespace Wonderland.Subsystems.Companion
                 }
                 if (tokens.Count > ContainerPrefs.MaxFilter) return AliceLink.Status.BadRequest;
             }
-            AliceLink.Status chestStatus = CheckChest(who, chest, out ZDO zdo);
+            AliceLink.Status chestStatus = CheckChest(who, chest, out _);
             if (chestStatus != AliceLink.Status.Ok) return chestStatus;
             ContainerPrefsData prior = ContainerPrefs.Stored(chest);
             bool v = (mask & FieldVacuum) != 0 ? vacuumOn : prior.Vacuum;

@@ -480,8 +480,7 @@ namespace Wonderland.Subsystems.Companion
                         string[] p = line.Split(' ');
                         string[] xyz = p[2].Split(',');
                         // The chest id is resolved from the position once the whole file is read.
-                        HeldStacks h = new HeldStacks { Chest = ZDOID.None, ChestPos = new Vector3(float.Parse(xyz[0], CultureInfo.InvariantCulture), float.Parse(xyz[1], CultureInfo.InvariantCulture), float.Parse(xyz[2], CultureInfo.InvariantCulture)), Items = Unpack(p[3]) };
-                        cur.Held.Add(h);
+                        cur.Held.Add(new HeldStacks { Chest = ZDOID.None, ChestPos = new Vector3(float.Parse(xyz[0], CultureInfo.InvariantCulture), float.Parse(xyz[1], CultureInfo.InvariantCulture), float.Parse(xyz[2], CultureInfo.InvariantCulture)), Items = Unpack(p[3]) });
                     }
                 }
                 // Resolve each chest by its position in the loaded world.

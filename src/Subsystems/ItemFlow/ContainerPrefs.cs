@@ -394,11 +394,10 @@ namespace Wonderland.Subsystems.ItemFlow
                     var sep = rest.IndexOf(' ');
                     var token = sep < 0 ? rest : rest.Substring(0, sep);
                     var tail = sep < 0 ? "" : rest.Substring(sep + 1);
-                    string id;
                     // Keys must be '@' followed by a parseable persistent key.
                     if (token.Length < 2 || token[0] != '@' || !ZdoPersistKey.TryParse(token.Substring(1), out _, out _))
                     { _legacyLines++; continue; }   // old form naming a ZDOID, which does not survive a world reload
-                    id = token;
+                    var id = token;
                     if (!keys.Contains(id)) keys.Add(id);
                     // T lines accumulate, one filter name each, in any order relative to the C
                     // line.
