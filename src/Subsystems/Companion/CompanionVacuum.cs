@@ -804,7 +804,7 @@ namespace Wonderland.Subsystems.Companion
 
         private struct StagedMove { public ZDOID Chest; public Vector3 Position; public int Prefab; public string Item; public int Amount; }
         private static readonly List<StagedMove> _staged = new List<StagedMove>();
-        private static readonly Dictionary<ValueTuple<ZDOID, string>, StagedMove> _movedPending = new Dictionary<ValueTuple<ZDOID, string>, StagedMove>();
+        private static readonly Dictionary<(ZDOID Chest, string Item), StagedMove> _movedPending = new Dictionary<(ZDOID Chest, string Item), StagedMove>();
         private static readonly List<KeyValuePair<long, Vector3>> _toastPeers = new List<KeyValuePair<long, Vector3>>();
         private static readonly List<MovedItem> _toastItems = new List<MovedItem>();
 
@@ -826,7 +826,7 @@ namespace Wonderland.Subsystems.Companion
             for (int i = 0; i < _staged.Count; i++)
             {
                 StagedMove s = _staged[i];
-                ValueTuple<ZDOID, string> key = new ValueTuple<ZDOID, string>(s.Chest, s.Item);
+                var key = (s.Chest, s.Item);
                 StagedMove prior;
                 if (_movedPending.TryGetValue(key, out prior)) s.Amount += prior.Amount;
                 // A later move of the same item into the same chest adds to the amount, and its
